@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using DefinitelyNotCheats.Core;
 using UnityEngine;
-using static MenuTree.Nav;
 
 namespace DefinitelyNotCheats
 {
@@ -785,7 +784,7 @@ namespace DefinitelyNotCheats
             };
             // The clone key was set by the player chooser one level up. An empty key is the
             // "Anyone" choice, which has no per-clone lines.
-            string key = Args.Get(CollectArgs(), "k");
+            string key = Args.Get(MenuTree.Nav.CollectArgs(), "k");
             if (key.Length == 0)
                 return rows;  // "Anyone": no per-clone lines
             foreach (string entry in Strings("Lines", key, group))

@@ -68,10 +68,10 @@ namespace DefinitelyNotCheats
                     var version = -1;
                     try
                     {
-                        var field = found.GetField("ApiVersion", Flags);
+                        var @field = found.GetField("ApiVersion", Flags);
                         // A missing field or a non-numeric value leaves -1, which fails both
                         // checks for any wanted version of 0 or more.
-                        if (field != null) version = Convert.ToInt32(field.GetValue(null));
+                        if (@field != null) version = Convert.ToInt32(@field.GetValue(null));
                     }
                     catch
                     {

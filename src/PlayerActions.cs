@@ -337,7 +337,193 @@ namespace DefinitelyNotCheats
                     if (Compat.WeatherIsNone(w)) return Compat.ChangeWeather(Compat.WeatherNameOf(w));
                 return "No clear weather registered.";
             }, false);
+
+            // ---- me ----------------------------------------------------------
+            // The Me toggles are local effects on this PC: the rows read them back from
+            // DNC.LocalFx, a second press (or Undo) stops them, and the undo switches the patch off.
+            // A repeat would only switch them back, so they stay out of Again.
+            DNC.Register("god", Scope.Local, c => Toggle(c, "god", "God mode",
+                () => PlayerPatches.God = true, () => PlayerPatches.God = false,
+                "God mode on: no damage, no death, and a grab lets go of you after 3 s.", "God mode off."), false);
+            DNC.Register("stamina", Scope.Local, c => Toggle(c, "infstamina", "Infinite stamina",
+                () => PlayerPatches.InfiniteStamina = true, () => PlayerPatches.InfiniteStamina = false,
+                "Infinite stamina on (a drain still empties it for a moment).", "Infinite stamina off."), false);
+            // Noclip flies while its effect is on; stopping the effect hands the player back.
+            DNC.Register("noclip", Scope.Local, c => Toggle(c, "noclip", "Noclip",
+                () => { }, () => { },
+                "Noclip on: fly with the movement keys (Fly speed sets how fast).", "Noclip off."), false);
+            DNC.Register("speed", Scope.Local, c =>
+            {
+                float x = Core.Args.GetFloat(c.Args, "x", 1f);
+                // A new speed replaces the old one instead of multiplying on top of it, and ×1 only
+                // clears it.
+                DNC.LocalFx.StopKind("speed", c.Requester);
+                if (Mathf.Approximately(x, 1f)) return "Run speed back to normal.";
+                if (c.RequesterPlayer == null) return "You're not in the game.";
+                PlayerPatches.SpeedMultiplier = x;
+                c.AddEffect(DNC.LocalFx, new Core.Effect
+                {
+                    Label = "Run speed ×" + x,
+                    Kind = "speed",
+                    Target = "you",
+                    EndTime = float.PositiveInfinity,
+                    KeepTakeoffs = -1,
+                    Undo = () => PlayerPatches.SpeedMultiplier = 1f
+                });
+                return "Run speed ×" + x + " until undone.";
+            });
+            DNC.Register("invisible", Scope.Host, c =>
+            {
+                var p = c.RequesterPlayer;
+                if (p == null) return "You're not in the game.";
+                // The player index in the kind gives each player their own effect.
+                var kind = "invisible-" + p.playerClientId;
+                // Only "on=0" turns this off; any other value turns it on.
+                if (Core.Args.Get(c.Args, "on") == "0")
+                    return H.StopKind(kind, c.Requester) > 0 ? "The others can see you again." : "You weren't invisible to them.";
+                if (H.Has(kind, c.Requester)) return "You're already invisible to the others.";
+                // Every PC but the requester's own hides them; the undo shows them again there.
+                var others = Everyone.Where(id => id != p.actualClientId).ToList();
+                var e = FxRunner.StartOn(c, others, "invisible", new Dictionary<string, string>
+                {
+                    ["p"] = p.playerClientId.ToString()
+                }, "Invisible to the others", 0, kind);
+                e.Target = "you"; e.KeepTakeoffs = -1;
+                return others.Count == 0 ? "Invisible to the others (nobody else is here yet)." : "The others can't see you now (body, held item, footsteps).";
+            });
+            // Each player moves themselves, so this runs on the requester's own PC.
+            DNC.Register("tp", Scope.Local, c =>
+            {
+                var me = c.RequesterPlayer;
+                if (me == null || me.isPlayerDead) return "You're not in the game.";
+                var rm = RoundManager.Instance;
+                string to = Core.Args.Get(c.Args, "to");
+                if (to == "them")
+                {
+                    var t = c.Target;
+                    if (t == null || t == me) return "Pick another player first.";
+                    if (t.isPlayerDead) return t.playerUsername + " is dead.";
+                    return TeleportMe(me, t.transform.position, t.isInsideFactory, "to " + t.playerUsername);
+                }
+                if (to == "ship")
+                {
+                    var so = StartOfRound.Instance;
+                    if (so == null) return "There's no ship.";
+                    // Their own spawn spot on the ship's floor, as at the start of a game.
+                    int i = (int)me.playerClientId;
+                    Vector3 spot = so.playerSpawnPositions != null && i < so.playerSpawnPositions.Length && so.playerSpawnPositions[i] != null
+                        ? so.playerSpawnPositions[i].position : so.elevatorTransform.position;
+                    return TeleportMe(me, spot, false, "to the ship");
+                }
+                var why = Game.NotOnMoon();
+                if (why != null) return "Can't teleport there: " + why + ".";
+                Game.EnsureLevelCaches(false);
+                switch (to)
+                {
+                    case "main":
+                    {
+                        // The main entrance is the outside door with entranceId 0.
+                        var door = Game.Exits.FirstOrDefault(x => x != null && x.entranceId == 0 && x.isEntranceToBuilding);
+                        if (door == null) return "This moon has no main entrance.";
+                        return TeleportMe(me, DoorSpot(door), false, "to the main entrance");
+                    }
+                    case "fire":
+                    {
+                        // The nearest fire exit on their own side of the doors, as the info line
+                        // picks exits.
+                        var door = Game.Exits.Where(x => x != null && x.entranceId != 0 && x.isEntranceToBuilding == !me.isInsideFactory)
+                            .OrderBy(x => Vector3.Distance(x.transform.position, me.transform.position)).FirstOrDefault();
+                        if (door == null) return "There's no fire exit " + (me.isInsideFactory ? "inside" : "outside") + ".";
+                        return TeleportMe(me, DoorSpot(door), me.isInsideFactory,
+                            "to the nearest fire exit (" + Game.Metres(Vector3.Distance(door.transform.position, me.transform.position)) + " away)");
+                    }
+                    case "inside":
+                    {
+                        var nodes = rm != null && rm.insideAINodes != null ? rm.insideAINodes.Where(n => n != null).ToList() : new List<GameObject>();
+                        if (nodes.Count == 0) return "There's no inside to go to here.";
+                        var spot = rm.GetNavMeshPosition(nodes[UnityEngine.Random.Range(0, nodes.Count)].transform.position);
+                        return TeleportMe(me, spot, true, "to a random spot inside");
+                    }
+                    default:
+                        return "Unknown place.";
+                }
+            });
+
+            // ---- my things ---------------------------------------------------
+            DNC.Register("item", Scope.Host, c =>
+            {
+                var p = c.RequesterPlayer;
+                if (p == null || p.isPlayerDead) return "You're not in the game.";
+                string iname = Core.Args.Get(c.Args, "i");
+                var it = Items.Find(iname);
+                if (it == null) return (iname ?? "That item") + " isn't loaded.";
+                // Scrap gets a value in its own range at the 0.4 the menu's hints show; tools carry
+                // none.
+                int value = it.isScrap ? Mathf.RoundToInt(UnityEngine.Random.Range(it.minValue, it.maxValue + 1) * 0.4f) : 0;
+                // A metre ahead and half a metre up, so it drops at their feet and not inside them.
+                var at = p.transform.position + p.transform.forward * 1f + Vector3.up * 0.5f;
+                if (!Items.Spawn(it, at, value, requester: c)) return it.itemName + " failed to spawn.";
+                return it.itemName + (it.isScrap ? " ($" + value + ")" : "") + " spawned at you.";
+            });
+            // The battery drains on the holder's own PC, so it is filled there.
+            DNC.Register("charge", Scope.Local, c =>
+            {
+                var held = c.RequesterPlayer != null ? c.RequesterPlayer.currentlyHeldObjectServer : null;
+                if (held == null) return "You aren't holding anything.";
+                string name = held.itemProperties != null ? held.itemProperties.itemName : held.name;
+                if (held.itemProperties == null || !held.itemProperties.requiresBattery) return "Your " + name + " has no battery.";
+                held.SyncBatteryServerRpc(100);
+                return "Your " + name + "'s battery is full.";
+            });
+
+            // ---- watch their view --------------------------------------------
+            DNC.Register("spectate", Scope.Local, c =>
+            {
+                if (Core.Args.Get(c.Args, "on") == "0")
+                {
+                    if (!Spectate.Active) return "You aren't watching anyone.";
+                    Spectate.Stop();
+                    return "Stopped watching their view.";
+                }
+                return Spectate.Start(c.Target);
+            });
         }
+
+        /// <summary>
+        /// Switches one of my own local effects: on runs <paramref name="on"/> and adds the effect
+        /// (kept across takeoffs), a second press stops it and its undo runs <paramref name="off"/>.
+        /// </summary>
+        private static string Toggle(Ctx c, string kind, string label, Action on, Action off, string onText, string offText)
+        {
+            if (DNC.LocalFx.StopKind(kind, c.Requester) > 0) return offText;
+            if (c.RequesterPlayer == null) return "You're not in the game.";
+            on();
+            c.AddEffect(DNC.LocalFx, new Core.Effect
+            {
+                Label = label,
+                Kind = kind,
+                Target = "you",
+                EndTime = float.PositiveInfinity,
+                KeepTakeoffs = -1,
+                Undo = off
+            });
+            return onText;
+        }
+
+        /// <summary>
+        /// Moves the player; landing on the other side of the building's doors switches them over
+        /// the way walking through a door would.
+        /// </summary>
+        private static string TeleportMe(PlayerControllerB me, Vector3 pos, bool inside, string where)
+        {
+            me.TeleportPlayer(pos);
+            if (me.isInsideFactory != inside) InsideState.Apply(me, inside);
+            return "Teleported " + where + ".";
+        }
+
+        // Where a player coming out of this door stands.
+        private static Vector3 DoorSpot(EntranceTeleport door)
+            => door.entrancePoint != null ? door.entrancePoint.position : door.transform.position;
 
 
         // ---------------------------------------------------------------

@@ -450,6 +450,49 @@ namespace DefinitelyNotCheats
                     "leave-early", "ship").UndoOnExpire = false;
                 return "The ship leaves in 60 s (vanilla leave-early warning shown).";
             });
+
+            // ---- the crew and the company ---------------------------------
+            // Testing tools: one-offs, kept out of Again like the other testing rows.
+            // Every PC brings its dead back, as the game does for everyone between rounds.
+            DNC.Register("revive", Scope.Host, c =>
+            {
+                var dead = Game.Dead().ToList();
+                if (dead.Count == 0) return "Nobody is dead.";
+                FxRunner.FireOn(Everyone, "revive", null);
+                return "Revived " + string.Join(", ", dead.Select(p => p.playerUsername)) + ".";
+            }, false);
+            FxRunner.Kinds["revive"] = a =>
+            {
+                StartOfRound.Instance?.ReviveDeadPlayers();
+                return null;
+            };
+
+            DNC.Register("credits", Scope.Host, c =>
+            {
+                var term = UnityEngine.Object.FindObjectOfType<Terminal>();
+                if (term == null) return "There's no terminal to credit.";
+                int n = Args.GetInt(c.Args, "n", 0);
+                term.SyncGroupCreditsServerRpc(term.groupCredits + n, term.numberOfItemsInDropship);
+                return $"Credits +{n}: the group has {term.groupCredits} now.";
+            }, false);
+
+            DNC.Register("quota", Scope.Host, c =>
+            {
+                var t = TimeOfDay.Instance;
+                if (t == null) return "There's no quota running.";
+                if (t.quotaFulfilled >= t.profitQuota) return $"The quota is already met ({t.quotaFulfilled} of {t.profitQuota}).";
+                t.quotaFulfilled = t.profitQuota;
+                return $"Quota marked as met ({t.profitQuota} of {t.profitQuota}).";
+            }, false);
+
+            // Skill points and team lives belong to other mods; Compat answers for them.
+            DNC.Register("skillpoints", Scope.Host, c =>
+            {
+                var p = Args.Get(c.Args, "who", "me") == "target" ? c.Target : c.RequesterPlayer;
+                if (p == null) return "Pick a target first.";
+                return Compat.GiveSkillPoints(p, Args.GetInt(c.Args, "n", 1));
+            }, false);
+            DNC.Register("lives", Scope.Host, c => Compat.AddTeamLives(Args.GetInt(c.Args, "n", 1)), false);
         }
 
         /// <summary>

@@ -1,0 +1,33 @@
+// Stand-in for Unity Netcode's NetworkBehaviour: a MonoBehaviour that answers the session
+// questions (host, server, owner) from its NetworkObject and the NetworkManager.
+using UnityEngine;
+
+namespace Unity.Netcode
+{
+    public abstract class NetworkBehaviour : MonoBehaviour
+    {
+        private NetworkObject _networkObject;
+
+        public NetworkObject NetworkObject
+        {
+            get
+            {
+                if (_networkObject == null) _networkObject = GetComponentInParent<NetworkObject>();
+                return _networkObject;
+            }
+        }
+
+        public NetworkManager NetworkManager => NetworkManager.Singleton;
+        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
+        public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
+        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
+        public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
+        public bool IsOwnedByServer => NetworkObject != null && NetworkObject.IsOwnedByServer;
+        public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
+        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : NetworkManager.ServerClientId;
+        public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
+
+        public virtual void OnNetworkSpawn() { }
+        public virtual void OnNetworkDespawn() { }
+    }
+}
