@@ -1,0 +1,66 @@
+using System;
+using System.Linq;
+using GameNetcodeStuff;
+using Launcher;
+using UnityEngine;
+
+namespace DefinitelyNotCheats.Tests;
+
+// Starts the plug-in the way the launcher does (stand-in game, moon, chainloader, host) and drives
+// it with the launcher's own commands and keys, as a player would.
+public abstract class Harness : IDisposable
+{
+    protected readonly Session S;
+
+    protected Harness(bool land = true, bool mods = true)
+    {
+        // The mod keeps static state, as in the game where it lives for the whole process: leave
+        // the previous game the way a player does, so the mod's own cleanup runs, before the next.
+        if (Session.Current != null && StartOfRound.Instance != null)
+        {
+            GameStandIn.Moon.LeaveGame();
+            Session.Current.Step(2);
+        }
+        MenuTree._nav = null;
+        DNC.TargetId = ulong.MaxValue;
+        S = Session.Start(new Options { NoMods = !mods });
+        if (land) S.Run("land 0");
+    }
+
+    public void Dispose() => S.Stop();
+
+    protected string Run(string command) => S.Run(command);
+    protected void Key(string chord) => S.Run("key " + chord);
+    protected void Wait(float seconds) => S.Wait(seconds);
+    protected static string Result => DNC.ResultLine;
+    protected static PlayerControllerB Me => Game.Local;
+
+    // The menu rows the screen shows now, without their cursor mark.
+    protected static string[] Rows => GUI.Drawn.Where(l => l.StartsWith("Label")).Select(Text).ToArray();
+    protected static string Cursor => GUI.Drawn.Where(l => l.StartsWith("Label")).Select(l => l.Substring(l.IndexOf(']') + 2))
+        .FirstOrDefault(t => t.StartsWith("> "))?.Substring(2);
+    static string Text(string line) { var t = line.Substring(line.IndexOf(']') + 2); return t.Length > 2 ? t.Substring(2) : t; }
+
+    protected void Open() { if (!Runner.MenuOpen) Key("ctrl+shift+backslash"); }
+
+    // Opens the menu and walks to each label in turn: Down until the cursor is on it, then Enter.
+    protected void Go(params string[] labels)
+    {
+        Open();
+        foreach (var label in labels)
+        {
+            for (var i = 0; i < 80 && !(Cursor ?? "").StartsWith(label); i++) Key("down");
+            if (!(Cursor ?? "").StartsWith(label)) throw new InvalidOperationException("no row '" + label + "' in: " + string.Join(" | ", Rows));
+            Key("enter");
+        }
+    }
+
+    // Picks a player in the Target row (Left/Right cycles) by name.
+    protected void Pick(string name)
+    {
+        Open();
+        while (MenuTree.Nav.PathText(" › ") != "") Key("left");
+        for (var i = 0; i < 40 && !(Cursor ?? "").StartsWith("Target"); i++) Key("down");
+        for (var i = 0; i < 6 && !(Cursor ?? "").Contains(name); i++) Key("right");
+    }
+}
