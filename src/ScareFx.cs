@@ -445,6 +445,8 @@ namespace DefinitelyNotCheats
         {
             int layer = LayerMask.NameToLayer("MapRadar");
             GameObject template = null;
+            // On a PC that never opened the spawn lists the catalog isn't built yet.
+            EnemyCatalog.Ensure();
             foreach (EnemyEntry e in EnemyCatalog.All)
             {
                 GameObject prefab = e.Type?.enemyPrefab;

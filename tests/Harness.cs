@@ -12,7 +12,8 @@ public abstract class Harness : IDisposable
 {
     protected readonly Session S;
 
-    protected Harness(bool land = true, bool mods = true)
+    // `options`: a session of another kind (a client of another PC, a host on a port).
+    protected Harness(bool land = true, bool mods = true, Options options = null)
     {
         // The mod keeps static state, as in the game where it lives for the whole process: leave
         // the previous game the way a player does, so the mod's own cleanup runs, before the next.
@@ -23,11 +24,42 @@ public abstract class Harness : IDisposable
         }
         MenuTree._nav = null;
         DNC.TargetId = ulong.MaxValue;
-        S = Session.Start(new Options { NoMods = !mods });
+        // A new session's folder has no settings.json, and Load keeps what it had then: start from
+        // the defaults, as a new game process does.
+        Settings.Data = new SettingsData();
+        ResetAssetCaches();
+        ResetClocks();
+        S = Session.Start(options ?? new Options { NoMods = !mods });
         if (land) S.Run("land 0");
     }
 
-    public void Dispose() => S.Stop();
+    // Leave the game the way a player does, so the mod's own cleanup runs (Stop ends the session,
+    // after which the next constructor can't), then stop.
+    public void Dispose()
+    {
+        if (StartOfRound.Instance != null) { GameStandIn.Moon.LeaveGame(); S.Step(2); }
+        S.Stop();
+    }
+
+    // The stand-in clock starts at 0 again with each session, where a game's keeps running: the
+    // mod's readings of the last session's clock would lie in the future, so they start afresh.
+    static void ResetClocks()
+    {
+        ScareFx.DrainUntil = 0f;
+        foreach (var (type, name) in new[] { (typeof(GrabEscape), "_next"), (typeof(InsideState), "_nextTick") })
+            type.GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0f);
+    }
+
+    // Each session builds a new moon whose assets (enemy types, clips) replace the last one's, where
+    // a game keeps its assets for the whole process: the mod's asset caches start empty, as in a new one.
+    static void ResetAssetCaches()
+    {
+        EnemyCatalog.All = new System.Collections.Generic.List<EnemyEntry>();
+        EnemyCatalog.Recent.Clear();
+        foreach (var f in typeof(SoundCatalog).GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static))
+            if (f.GetValue(null) is System.Collections.IDictionary d) d.Clear();
+            else if (!f.IsInitOnly && !f.FieldType.IsValueType) f.SetValue(null, null);
+    }
 
     protected string Run(string command) => S.Run(command);
     protected void Key(string chord) => S.Run("key " + chord);
@@ -60,7 +92,7 @@ public abstract class Harness : IDisposable
     {
         Open();
         while (MenuTree.Nav.PathText(" › ") != "") Key("left");
-        for (var i = 0; i < 40 && !(Cursor ?? "").StartsWith("Target"); i++) Key("down");
+        for (var i = 0; i < 40 && !(Cursor ?? "").StartsWith("Target:"); i++) Key("down");
         for (var i = 0; i < 6 && !(Cursor ?? "").Contains(name); i++) Key("right");
     }
 }
