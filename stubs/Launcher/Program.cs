@@ -11,7 +11,7 @@ namespace Launcher
     public static class Program
     {
         const string Usage =
-            "usage: dotnet run --project stubs/Launcher -- [--port N] [--client] [--dir FOLDER] [--no-mods] [--script FILE]";
+            "usage: dotnet run --project stubs/Launcher -- [--port N] [--client] [--dir FOLDER] [--no-mods] [--no-dnc] [--script FILE]";
 
         public static int Main(string[] args)
         {
@@ -110,6 +110,7 @@ namespace Launcher
         public bool Client;
         public string Dir;
         public bool NoMods;
+        public bool NoDnc;
         public string Script;
 
         // null for --help
@@ -133,6 +134,7 @@ namespace Launcher
                     case "--client": o.Client = true; break;
                     case "--dir": o.Dir = Next(); break;
                     case "--no-mods": o.NoMods = true; break;
+                    case "--no-dnc": o.NoDnc = true; break;
                     case "--script": o.Script = Next(); break;
                     case "-h": case "--help": return null;
                     default: throw new ArgumentException("unknown option '" + args[i] + "'");

@@ -61,7 +61,9 @@ namespace Launcher
             BepLogger.Lines.Clear();
             Frames.Reset();
             Moon.Build();
-            var plugins = new List<Assembly> { Assembly.Load(new AssemblyName("DefinitelyNotCheats")) };
+            var plugins = new List<Assembly>();
+            // A lobby whose host lacks the plug-in is a game without it: only the client has DNC.
+            if (!options.NoDnc) plugins.Add(Assembly.Load(new AssemblyName("DefinitelyNotCheats")));
             if (!options.NoMods) plugins.Add(LoadMods());
             Chainloader.Start(dir, plugins);
 

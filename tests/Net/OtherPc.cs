@@ -22,11 +22,9 @@ sealed class OtherPc : IDisposable
         start.ArgumentList.Add(typeof(Session).Assembly.Location);
         foreach (var a in args) start.ArgumentList.Add(a);
         _p = Process.Start(start);
-        DataReceivedEventHandler keep = (_, e) => { if (e.Data != null) lock (_out) _out.AppendLine(e.Data); };
-        _p.OutputDataReceived += keep;
-        _p.ErrorDataReceived += keep;
-        _p.BeginOutputReadLine();
-        _p.BeginErrorReadLine();
+        // Read on threads of our own: the thread pool of a small machine is slow to lend one.
+        foreach (var from in new[] { _p.StandardOutput, _p.StandardError })
+            new Thread(() => { string l; while ((l = from.ReadLine()) != null) lock (_out) _out.AppendLine(l); }) { IsBackground = true }.Start();
     }
 
     public string Output { get { lock (_out) return _out.ToString(); } }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using Unity.Netcode;
 using UnityEngine;
@@ -36,6 +35,7 @@ public sealed class TwoPcJobs : Harness, IDisposable
         Assert.True(Until(() => (Result ?? "").StartsWith("The host's DNC doesn't know")));
         Wait(0.3f);
         Assert.Equal(1, _host.Count("DNC: refused \"skiphour\" from Blair (SteamID 76561198000000002, client 1): AllowedUsers = host"));
+        Assert.DoesNotContain("Blair ran", _host.Output);
 
         Allow("everyone");
         Assert.True(Until(() => Access.State == ClientAccess.Allowed), "not allowed after everyone");
