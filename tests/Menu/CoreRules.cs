@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DefinitelyNotCheats.Core;
+using static DefinitelyNotCheats.Core.MenuKey;
 using Xunit;
 
 namespace DefinitelyNotCheats.Tests.Menu;
@@ -89,11 +90,11 @@ public class CoreRules
     public void Navigator_UpDownWrapAndBackStopsAtTheRoot()
     {
         var n = Tree();
-        Press(n, MenuKey.Up);
+        Press(n, Up);
         Assert.Equal("Extra", n.Current.Text);
-        Press(n, MenuKey.Down);
+        Press(n, Down);
         Assert.Equal("Volume", n.Current.Text);
-        Press(n, MenuKey.Down, MenuKey.Left, MenuKey.Back);
+        Press(n, Down, Left, Back);
         Assert.Equal((1, 1), (n.Depth, n.Cursor));
     }
 
@@ -101,19 +102,19 @@ public class CoreRules
     public void Navigator_RightOpensGroupsButOnlyEnterFiresWithTheCollectedArguments()
     {
         var n = Tree();
-        Press(n, MenuKey.Down, MenuKey.Right, MenuKey.Right);
+        Press(n, Down, Right, Right);
         Assert.Equal(("Group", "Fire"), (n.PathText(), n.Current.Text));
-        var fire = n.Press(MenuKey.Enter);
+        var fire = n.Press(Enter);
         Assert.Equal(("fire", "row:1", "Group › Fire"), (fire.ActionId, Show(fire.Args), fire.Path));
-        Press(n, MenuKey.Up, MenuKey.Enter);
+        Press(n, Up, Enter);
         Assert.Equal("Group › Pick", n.PathText());
-        Assert.Equal("k:own", Show(n.Press(MenuKey.Enter).Args));
-        Press(n, MenuKey.Down);
-        Assert.Equal("k:extra", Show(n.Press(MenuKey.Enter).Args));
-        Press(n, MenuKey.Down);
-        var inherited = n.Press(MenuKey.Enter);
+        Assert.Equal("k:own", Show(n.Press(Enter).Args));
+        Press(n, Down);
+        Assert.Equal("k:extra", Show(n.Press(Enter).Args));
+        Press(n, Down);
+        var inherited = n.Press(Enter);
         Assert.Equal(("k:picked", "Group › Pick › Inherits"), (Show(inherited.Args), inherited.Path));
-        Press(n, MenuKey.Left, MenuKey.Back, MenuKey.Enter);
+        Press(n, Left, Back, Enter);
         Assert.Equal(("Group", "Pick"), (n.PathText(), n.Current.Text));   // the cursor is kept per group
     }
 
@@ -121,17 +122,17 @@ public class CoreRules
     public void Navigator_DisabledRowsNeitherOpenNorFire()
     {
         var n = Tree();
-        Press(n, MenuKey.Down, MenuKey.Enter);
+        Press(n, Down, Enter);
         Assert.True(n.OnRunnableAction);
         Assert.Equal("fire", n.Peek().ActionId);
         Assert.Equal("Fire", n.Current.Text);
         foreach (var row in new[] { "Off", "Throws" })
         {
-            Press(n, MenuKey.Down);
+            Press(n, Down);
             Assert.Equal(row, n.Current.Text);
             Assert.False(n.OnRunnableAction);
             Assert.Null(n.Peek());
-            Press(n, MenuKey.Enter);
+            Press(n, Enter);
         }
         Assert.Equal(2, n.Depth);
     }
@@ -140,7 +141,7 @@ public class CoreRules
     public void Navigator_ValueRowsChangeWithLeftAndRightNotEnter()
     {
         var n = Tree();
-        Press(n, MenuKey.Right, MenuKey.Right, MenuKey.Left, MenuKey.Right, MenuKey.Enter);   // the second Right throws
+        Press(n, Right, Right, Left, Right, Enter);   // the second Right throws
         Assert.Equal((1, 1), (_volume, n.Depth));
     }
 
@@ -148,13 +149,13 @@ public class CoreRules
     public void Navigator_DeleteReordersKeepingTheCursorOnItsRowAndRemembersTheOrder()
     {
         var n = Tree();
-        Press(n, MenuKey.Down, MenuKey.Down, MenuKey.Enter);
+        Press(n, Down, Down, Enter);
         Assert.Equal(("A–Z", "a"), (n.SortName, n.Current.Text));
-        Press(n, MenuKey.Sort);
+        Press(n, Sort);
         Assert.Equal(("Z–A", "a", 2), (n.SortName, n.Current.Text, n.Cursor));
-        Press(n, MenuKey.Back, MenuKey.Enter);
+        Press(n, Back, Enter);
         Assert.Equal(("Z–A", "a"), (n.SortName, n.Current.Text));
-        Press(n, MenuKey.Back, MenuKey.Down, MenuKey.Enter, MenuKey.Sort);
+        Press(n, Back, Down, Enter, Sort);
         Assert.Null(n.SortName);                   // a single order is none
         Assert.Equal("x", n.Current.Text);
     }
@@ -163,10 +164,10 @@ public class CoreRules
     public void Navigator_FailingListShowsWhyAndATempPageGoesBackToARebuiltList()
     {
         var n = Tree();
-        Press(n, MenuKey.Up, MenuKey.Up, MenuKey.Enter);
+        Press(n, Up, Up, Enter);
         Assert.Equal("(couldn't build list: boom)", n.Current.Text);
         Assert.NotNull(n.Current.Disabled());
-        Press(n, MenuKey.Back, MenuKey.Down);
+        Press(n, Back, Down);
         Assert.Equal("Extra", n.Current.Text);
         n.PushTemp("When…", new List<Node> { Node.Local("Now", () => { }) });
         Assert.Equal(("When…", "Now"), (n.PathText(), n.Current.Text));
