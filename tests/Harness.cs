@@ -17,11 +17,7 @@ public abstract class Harness : IDisposable
     {
         // The mod keeps static state, as in the game where it lives for the whole process: leave
         // the previous game the way a player does, so the mod's own cleanup runs, before the next.
-        if (Session.Current != null && StartOfRound.Instance != null)
-        {
-            GameStandIn.Moon.LeaveGame();
-            Session.Current.Step(2);
-        }
+        LeaveGame();
         MenuTree._nav = null;
         DNC.TargetId = ulong.MaxValue;
         // A new session's folder has no settings.json, and Load keeps what it had then: start from
@@ -33,12 +29,18 @@ public abstract class Harness : IDisposable
         if (land) S.Run("land 0");
     }
 
-    // Leave the game the way a player does, so the mod's own cleanup runs (Stop ends the session,
-    // after which the next constructor can't), then stop.
+    // Leave the game (Stop ends the session, after which the next constructor can't), then stop.
     public void Dispose()
     {
-        if (StartOfRound.Instance != null) { GameStandIn.Moon.LeaveGame(); S.Step(2); }
+        LeaveGame();
         S.Stop();
+    }
+
+    static void LeaveGame()
+    {
+        if (Session.Current == null || StartOfRound.Instance == null) return;
+        GameStandIn.Moon.LeaveGame();
+        Session.Current.Step(2);
     }
 
     // The stand-in clock starts at 0 again with each session, where a game's keeps running: the
@@ -75,6 +77,13 @@ public abstract class Harness : IDisposable
 
     protected void Open() { if (!Runner.MenuOpen) Key("ctrl+shift+backslash"); }
 
+    // Opens the menu and goes back to its root (Backspace never changes a value row).
+    protected void Root()
+    {
+        Open();
+        for (var i = 0; i < 8 && MenuTree.Nav.PathText(" › ") != ""; i++) Key("backspace");
+    }
+
     // Opens the menu and walks to each label in turn: Down until the cursor is on it, then Enter.
     protected void Go(params string[] labels)
     {
@@ -90,8 +99,7 @@ public abstract class Harness : IDisposable
     // Picks a player in the Target row (Left/Right cycles) by name.
     protected void Pick(string name)
     {
-        Open();
-        while (MenuTree.Nav.PathText(" › ") != "") Key("left");
+        Root();
         for (var i = 0; i < 40 && !(Cursor ?? "").StartsWith("Target:"); i++) Key("down");
         for (var i = 0; i < 6 && !(Cursor ?? "").Contains(name); i++) Key("right");
     }

@@ -12,8 +12,7 @@ public class ModMenuJobs : Harness
     // Back to the top of the menu, then down the path.
     void From(params string[] labels)
     {
-        Open();
-        for (var i = 0; i < 8 && MenuTree.Nav.PathText(" › ") != ""; i++) Key("backspace");
+        Root();
         Go(labels);
     }
 

@@ -14,9 +14,6 @@ namespace DefinitelyNotCheats.Tests.Scares;
 // What the scare tests share: Alex (slot 0, this PC) is the target.
 public abstract class ScareHarness : Harness
 {
-    // Back to the root rows, as a player does with Left.
-    protected void Home() { Open(); while (MenuTree.Nav.PathText(" › ") != "") Key("left"); }
-
     // Alex inside, in the middle of a room away from the walls, picked as the target.
     protected void AlexInside() { Run("inside 0"); Run("move 0 30 -200 330"); Pick("Alex"); }
 
@@ -85,7 +82,7 @@ public class ScareJobs : ScareHarness
         Assert.Equal(2, mine.Count);
         Assert.All(mine, e => Assert.Same(Me, e.targetPlayer));
         Assert.All(mine, e => Assert.True(Vector3.Dot(e.transform.position - Me.transform.position, fwd) < 0f));
-        Home();
+        Root();
         Go("Spawn enemy", "Recent");
         Assert.Equal("Bracken ›", Cursor);
     }
@@ -96,10 +93,10 @@ public class ScareJobs : ScareHarness
         Pick("Alex");
         Go("Spawn enemy", "Outside, night", "Eyeless dog", "At me", "1", "Normal");
         var dog = Object.FindObjectsOfType<MouthDogAI>().OrderBy(e => From(e.transform.position)).First();
-        Home();
+        Root();
         Go("Items", "Spawn item at me", "Scrap", "Gold bar");
         var bar = Object.FindObjectsOfType<GrabbableObject>().First(g => g.itemProperties.itemName == "Gold bar" && From(g.transform.position) < 3f);
-        Home();
+        Root();
         Go("Spawn enemy", "Remove my spawns", "Enemies");
         Assert.Equal("Removed 1 enemy.", Result);
         Assert.True(dog == null);

@@ -159,12 +159,12 @@ public class ScareRules : ScareHarness
         Pick("Alex");
         Go("Spawn enemy", "Remove my spawns", "Everything I spawned");
         Assert.Equal("You haven't spawned anything this round.", Result);
-        Home(); Go("Hazards", "Spawn", "Landmine", "At me");
+        Root(); Go("Hazards", "Spawn", "Landmine", "At me");
         var mine = Object.FindObjectsOfType<Landmine>().OrderBy(m => From(m.transform.position)).First();
-        Home(); Go("Items", "Spawn item at me", "Tools", "Shovel");
+        Root(); Go("Items", "Spawn item at me", "Tools", "Shovel");
         var shovel = Object.FindObjectsOfType<GrabbableObject>().Single(g => g.itemProperties.itemName == "Shovel");
         Me.GrabObject(shovel);
-        Home(); Go("Spawn enemy", "Remove my spawns", "Enemies");
+        Root(); Go("Spawn enemy", "Remove my spawns", "Enemies");
         Assert.Equal("Nothing of yours to remove there.", Result);
         Go("Everything I spawned");
         Assert.Equal("Removed 1 hazard. 1 held item left alone.", Result);

@@ -10,11 +10,10 @@ public abstract class WorldTest : Harness
 {
     protected WorldTest(bool land = true) : base(land) { }
 
-    // Back to the root (Backspace never changes a value row), then the rows in turn.
+    // Back to the root, then the rows in turn.
     protected void Do(params string[] labels)
     {
-        Open();
-        while (MenuTree.Nav.PathText(" › ") != "") Key("backspace");
+        Root();
         Go(labels);
     }
 
