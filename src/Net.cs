@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using DefinitelyNotCheats.Core;
 using Unity.Collections;
 using Unity.Netcode;
@@ -79,17 +80,11 @@ namespace DefinitelyNotCheats
                 {
                     // Forget who left: a new connection has to say hello again.
                     var ids = nm.ConnectedClientsIds;
-                    ClientsWithDnc.RemoveWhere(id => !Contains(ids, id));
+                    ClientsWithDnc.RemoveWhere(id => !ids.Contains(id));
                     foreach (ulong gone in new List<ulong>(_sentActive.Keys)) if (!ClientsWithDnc.Contains(gone)) _sentActive.Remove(gone);
                 }
             }
             Access.Tick();
-        }
-
-        static bool Contains(IReadOnlyList<ulong> list, ulong id)
-        {
-            for (int i = 0; i < list.Count; i++) if (list[i] == id) return true;
-            return false;
         }
 
         /// <summary>Every PC in the lobby, this one included (just this one outside a lobby).</summary>
