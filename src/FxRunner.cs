@@ -35,6 +35,10 @@ namespace DefinitelyNotCheats
         }
 
         static readonly List<Running> _running = new List<Running>();
+        // This PC's share of a kind fired here: it starts at the next Update, as a message from
+        // the host would, so a handler still reads the world as it was when the command ran.
+        static readonly List<(string Kind, Dictionary<string, string> Args, int Id)> _pending =
+            new List<(string Kind, Dictionary<string, string> Args, int Id)>();
         // The host: for each non-persisting effect, the PCs whose fx hasn't ended yet.
         static readonly Dictionary<int, HashSet<ulong>> _waiting = new Dictionary<int, HashSet<ulong>>();
         static readonly HashSet<string> _unknown = new HashSet<string>();
@@ -96,7 +100,7 @@ namespace DefinitelyNotCheats
                     w.WriteValueSafe(encoded);
                 });
             }
-            if (here) StartHere(kind, args != null ? new Dictionary<string, string>(args) : new Dictionary<string, string>(), id);
+            if (here) _pending.Add((kind, args != null ? new Dictionary<string, string>(args) : new Dictionary<string, string>(), id));
         }
 
         static void StopOn(List<ulong> pcs, int id)
@@ -108,7 +112,7 @@ namespace DefinitelyNotCheats
             }
         }
 
-        /// <summary>Starts a kind on this PC (from FireOn/StartOn here, or from the host).</summary>
+        /// <summary>Starts a kind on this PC (fired here, at the next Update, or from the host).</summary>
         internal static void StartHere(string kind, Dictionary<string, string> args, int id)
         {
             if (kind == null || !Kinds.TryGetValue(kind, out var make))
@@ -133,6 +137,7 @@ namespace DefinitelyNotCheats
         /// <summary>Stops the fx of that host effect on this PC (the host undid it).</summary>
         internal static void StopHere(int id)
         {
+            _pending.RemoveAll(p => p.Id == id);
             for (int i = _running.Count - 1; i >= 0; i--)
                 if (_running[i].Id == id)
                 {
@@ -156,6 +161,9 @@ namespace DefinitelyNotCheats
         /// <summary>Per frame: runs the fxs on this PC and drops the ones that are done.</summary>
         internal static void Update()
         {
+            var starting = _pending.ToList();
+            _pending.Clear();
+            foreach (var p in starting) StartHere(p.Kind, p.Args, p.Id);
             if (_running.Count == 0) return;
             float now = Time.time;
             foreach (var r in _running.ToList())
@@ -176,6 +184,7 @@ namespace DefinitelyNotCheats
         {
             var all = _running.ToList();
             _running.Clear();
+            _pending.Clear();
             _waiting.Clear();
             foreach (var r in all) Stop(r);
         }

@@ -202,8 +202,8 @@ public class ScareRules : ScareHarness
     {
         Place(true);
         FxRunner.FireOn(new[] { 0UL }, "flickernear", new Dictionary<string, string> { ["p"] = "x,y,z" });
-        Assert.Contains(BepLogger.Lines, l => l.Contains("DNC: fx flickernear failed:"));
         Wait(0.5f);
+        Assert.Contains(BepLogger.Lines, l => l.Contains("DNC: fx flickernear failed:"));
         Assert.All(RoundManager.Instance.allPoweredLights, l => Assert.True(l.enabled));
     }
 

@@ -28,11 +28,16 @@ public class PlayerJobs : WorldTest
         Wait(0.5f);
         Assert.True(Me.sprintMeter == 0f && Me.isExhausted);
         Go("Make them drop");
+        Said("Made them drop what they're holding.");
         Assert.Null(Me.currentlyHeldObjectServer);
         Go("Make them drop");
         Said("They aren't holding anything.");
+        Me.health = 30;
         Go("Small hit");
-        Assert.Equal(90, Me.health);
+        Said("Hit them for up to 10 (never below 20 health).");
+        Assert.Equal(20, Me.health);
+        Go("Small hit");
+        Said("They're at 20 health or less; no hit.");
         Go("Drunk for 15 s");
         Wait(1);
         Assert.True(Me.drunkness >= 1f);
