@@ -33,7 +33,6 @@ namespace UnityEngine.InputSystem
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
-        public abstract TValue ReadValue();
     }
 
     public class InputDevice : InputControl { }
@@ -48,14 +47,11 @@ namespace UnityEngine.InputSystem
             internal virtual bool Prev => m_Prev;
             public bool isPressed => Down;
             public bool wasPressedThisFrame => Down && !Prev;
-            public bool wasReleasedThisFrame => !Down && Prev;
-            public override float ReadValue() => Down ? 1f : 0f;
         }
 
         public class KeyControl : ButtonControl
         {
             public Key keyCode { get; internal set; }
-            public string displayName => name;
         }
 
         // ctrlKey / shiftKey / altKey: pressed when either side is.
@@ -92,30 +88,14 @@ namespace UnityEngine.InputSystem
         }
 
         public Controls.KeyControl this[Key key] => m_Keys[key];
-        public IEnumerable<Controls.KeyControl> allKeys => m_Keys.Values;
-        public Controls.ButtonControl anyKey => m_Keys.Values.FirstOrDefault(k => k.m_Down) ?? m_Keys[Key.Space];
 
         public Controls.ButtonControl ctrlKey => m_Ctrl;
         public Controls.ButtonControl shiftKey => m_Shift;
-        public Controls.ButtonControl altKey => m_Alt;
-        public Controls.KeyControl leftCtrlKey => m_Keys[Key.LeftCtrl];
-        public Controls.KeyControl rightCtrlKey => m_Keys[Key.RightCtrl];
-        public Controls.KeyControl leftShiftKey => m_Keys[Key.LeftShift];
-        public Controls.KeyControl rightShiftKey => m_Keys[Key.RightShift];
-        public Controls.KeyControl leftAltKey => m_Keys[Key.LeftAlt];
-        public Controls.KeyControl rightAltKey => m_Keys[Key.RightAlt];
         public Controls.KeyControl enterKey => m_Keys[Key.Enter];
         public Controls.KeyControl numpadEnterKey => m_Keys[Key.NumpadEnter];
         public Controls.KeyControl backspaceKey => m_Keys[Key.Backspace];
         public Controls.KeyControl deleteKey => m_Keys[Key.Delete];
-        public Controls.KeyControl escapeKey => m_Keys[Key.Escape];
         public Controls.KeyControl spaceKey => m_Keys[Key.Space];
-        public Controls.KeyControl tabKey => m_Keys[Key.Tab];
-        public Controls.KeyControl backslashKey => m_Keys[Key.Backslash];
-        public Controls.KeyControl endKey => m_Keys[Key.End];
-        public Controls.KeyControl homeKey => m_Keys[Key.Home];
-        public Controls.KeyControl pageUpKey => m_Keys[Key.PageUp];
-        public Controls.KeyControl pageDownKey => m_Keys[Key.PageDown];
         public Controls.KeyControl upArrowKey => m_Keys[Key.UpArrow];
         public Controls.KeyControl downArrowKey => m_Keys[Key.DownArrow];
         public Controls.KeyControl leftArrowKey => m_Keys[Key.LeftArrow];
@@ -149,7 +129,7 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    public enum InputActionType { Value = 0, Button = 1, PassThrough = 2 }
+    public enum InputActionType { Value = 0, Button = 1 }
 
     public struct InputBinding
     {
@@ -186,7 +166,6 @@ namespace UnityEngine.InputSystem
         public IReadOnlyList<InputBinding> bindings => m_Bindings;
 
         public void Enable() => enabled = true;
-        public void Disable() => enabled = false;
 
         public BindingSyntax AddBinding(string path)
         {
@@ -202,7 +181,6 @@ namespace UnityEngine.InputSystem
         {
             private readonly InputAction m_Action; private readonly int m_Index;
             internal BindingSyntax(InputAction a, int i) { m_Action = a; m_Index = i; }
-            public BindingSyntax WithGroup(string group) { var b = m_Action.m_Bindings[m_Index]; b.groups = group; m_Action.m_Bindings[m_Index] = b; return this; }
         }
         public struct CompositeSyntax
         {
@@ -219,19 +197,9 @@ namespace UnityEngine.InputSystem
         {
             var b = m_Bindings[bindingIndex]; b.overridePath = path; m_Bindings[bindingIndex] = b;
         }
-        public void ApplyBindingOverride(string newPath, string group = null, string path = null)
-        {
-            for (int i = 0; i < m_Bindings.Count; i++)
-                if ((group == null || m_Bindings[i].groups == group) && (path == null || m_Bindings[i].path == path) && !m_Bindings[i].isComposite)
-                    ApplyBindingOverride(i, newPath);
-        }
         public void RemoveBindingOverride(int bindingIndex)
         {
             var b = m_Bindings[bindingIndex]; b.overridePath = null; m_Bindings[bindingIndex] = b;
-        }
-        public void RemoveAllBindingOverrides()
-        {
-            for (int i = 0; i < m_Bindings.Count; i++) RemoveBindingOverride(i);
         }
 
         private static Controls.ButtonControl Control(string effectivePath)
@@ -268,8 +236,6 @@ namespace UnityEngine.InputSystem
         }
         public bool IsPressed() => enabled && m_Bindings.Any(b => !b.isComposite && !b.isPartOfComposite && Held(b));
         public bool WasPressedThisFrame() => enabled && m_Bindings.Any(b => !b.isComposite && !b.isPartOfComposite && (Control(b.effectivePath)?.wasPressedThisFrame ?? false));
-        public bool WasReleasedThisFrame() => enabled && m_Bindings.Any(b => !b.isComposite && !b.isPartOfComposite && (Control(b.effectivePath)?.wasReleasedThisFrame ?? false));
-        public bool triggered => WasPressedThisFrame();
         public override string ToString() => (actionMap != null ? actionMap.name + "/" : "") + name;
     }
 
@@ -279,7 +245,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionAsset asset { get; internal set; }
         public InputActionMap(string name = null) { this.name = name; }
-        public IReadOnlyList<InputAction> actions => m_Actions;
         public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null)
         {
             var a = new InputAction(name, type, binding) { actionMap = this };
@@ -292,15 +257,12 @@ namespace UnityEngine.InputSystem
             if (a == null && throwIfNotFound) throw new ArgumentException("No action '" + nameOrId + "' in map '" + name + "'");
             return a;
         }
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
         public void Enable() { foreach (var a in m_Actions) a.Enable(); }
-        public void Disable() { foreach (var a in m_Actions) a.Disable(); }
     }
 
     public class InputActionAsset : ScriptableObject
     {
         private readonly List<InputActionMap> m_Maps = new List<InputActionMap>();
-        public IReadOnlyList<InputActionMap> actionMaps => m_Maps;
         public InputActionMap AddActionMap(string mapName)
         {
             var m = new InputActionMap(mapName) { asset = this };
@@ -323,14 +285,11 @@ namespace UnityEngine.InputSystem
             if (a == null && throwIfNotFound) throw new ArgumentException("No action '" + actionNameOrId + "'");
             return a;
         }
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
         public void Enable() { foreach (var m in m_Maps) m.Enable(); }
-        public void Disable() { foreach (var m in m_Maps) m.Disable(); }
     }
 
     public class PlayerInput : MonoBehaviour
     {
         public InputActionAsset actions;
-        public InputActionMap currentActionMap;
     }
 }

@@ -16,22 +16,7 @@ namespace UnityEngine
         internal bool m_Awoken, m_Started, m_OnEnableCalled;
         internal override void Cloned() { base.Cloned(); m_Awoken = m_Started = m_OnEnableCalled = false; }
 
-        public bool useGUILayout = true;
-
         public Coroutine StartCoroutine(IEnumerator routine) => Frames.StartCoroutine(this, routine);
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(Frames.Call(this, methodName) as IEnumerator);
-        public void StopCoroutine(Coroutine routine) => Frames.StopCoroutine(this, routine, null);
-        public void StopCoroutine(IEnumerator routine) => Frames.StopCoroutine(this, null, routine);
-        public void StopAllCoroutines() => Frames.StopCoroutine(this, null, null);
-
-        public void Invoke(string methodName, float time) => Frames.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Frames.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => Frames.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => Frames.CancelInvoke(this, methodName);
-        public bool IsInvoking() => Frames.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => Frames.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
@@ -53,7 +38,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -61,25 +45,6 @@ namespace UnityEngine
         public object Current => null;
         public bool MoveNext() => keepWaiting;
         public virtual void Reset() { }
-    }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly float m_Until;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; m_Until = Time.unscaledTime + time; }
-        public override bool keepWaiting => Time.unscaledTime < m_Until;
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
     }
 
     /// <summary>Stand-in only: the player loop the launcher and the tests drive.</summary>
@@ -245,9 +210,7 @@ namespace UnityEngine
         }
 
         // ---- invoke ----
-        internal static void AddInvoke(MonoBehaviour mb, string name, float time, float rate) => s_Invokes.Add((mb, name, Time.time + time, rate));
         internal static void CancelInvoke(MonoBehaviour mb, string name) => s_Invokes.RemoveAll(i => i.mb == mb && (name == null || i.name == name));
-        internal static bool IsInvoking(MonoBehaviour mb, string name) => s_Invokes.Any(i => i.mb == mb && (name == null || i.name == name));
         private static void RunInvokes()
         {
             foreach (var inv in s_Invokes.ToArray())
