@@ -198,14 +198,6 @@ public class BreakerBox : NetworkBehaviour
     public AudioClip switchPowerSFX;
     public AudioSource thisAudioSource;
     public bool isPowerOn = true;
-    public int leversSwitchedOff;
-
-    public void SwitchBreaker(bool on)
-    {
-        leversSwitchedOff = on ? 0 : 1;
-        if (thisAudioSource != null) thisAudioSource.PlayOneShot(switchPowerSFX);
-        RoundManager.Instance?.SwitchPower(on);
-    }
 }
 
 public enum TurretMode { Detection, Charging, Firing, Berserk }
@@ -430,13 +422,6 @@ public class SteamValveHazard : NetworkBehaviour
         valveHasBurst = true;
         if (valveAudio != null) valveAudio.PlayOneShot(valveBurstSFX);
         if (steamCloud != null) steamCloud.SetActive(true);
-    }
-
-    public void FixValve()
-    {
-        valveHasCracked = valveHasBurst = false;
-        if (steamCloud != null) steamCloud.SetActive(false);
-        Start();
     }
 }
 

@@ -22,17 +22,14 @@ public class Battery
 public class GrabbableObject : NetworkBehaviour
 {
     public Item itemProperties;
-    public bool grabbable = true;
     public bool isHeld;
     public bool isPocketed;
     public bool isInFactory;
-    public bool isInShipRoom;
     public bool isBeingUsed;
     public bool hasHitGround = true;
     public int scrapValue;
     public PlayerControllerB playerHeldBy;
     public Battery insertedBattery = new Battery(false, 1f);
-    public Renderer mainObjectRenderer;
 
     // Battery state is per item, not shared with the prefab it was copied from.
     public virtual void Awake() => insertedBattery = new Battery(insertedBattery.empty, insertedBattery.charge);
@@ -65,8 +62,6 @@ public class GrabbableObject : NetworkBehaviour
         insertedBattery = new Battery(charge <= 0, Mathf.Clamp01(charge / 100f));
     }
 
-    public virtual void ItemActivate(bool used, bool buttonDown = true) => isBeingUsed = used;
-
     public virtual void UseUpBatteries() => isBeingUsed = false;
 
     public virtual void GrabItem(PlayerControllerB by)
@@ -85,13 +80,6 @@ public class GrabbableObject : NetworkBehaviour
         isPocketed = true;
         isHeld = false;
         EnableItemMeshes(false);
-    }
-
-    public virtual void EquipItem()
-    {
-        isPocketed = false;
-        isHeld = true;
-        EnableItemMeshes(true);
     }
 
     public virtual void DiscardItem()
@@ -115,8 +103,6 @@ public class FlashlightItem : GrabbableObject
     public Light flashlightBulbGlow;
     public bool usingPlayerHelmetLight;
 
-    public override void ItemActivate(bool used, bool buttonDown = true) => SwitchFlashlight(used);
-
     public void SwitchFlashlight(bool on)
     {
         if (on && insertedBattery.empty) on = false;
@@ -136,14 +122,6 @@ public class FlashlightItem : GrabbableObject
         SwitchFlashlight(isBeingUsed);
         if (flashlightBulb != null) flashlightBulb.enabled = false;
     }
-
-    public override void EquipItem()
-    {
-        base.EquipItem();
-        if (usingPlayerHelmetLight && playerHeldBy != null && playerHeldBy.helmetLight != null) playerHeldBy.helmetLight.enabled = false;
-        usingPlayerHelmetLight = false;
-        SwitchFlashlight(isBeingUsed);
-    }
 }
 
 public class WalkieTalkie : GrabbableObject
@@ -152,8 +130,6 @@ public class WalkieTalkie : GrabbableObject
     public AudioClip[] startTransmissionSFX = new AudioClip[0];
     public AudioClip talkingOnWalkieTalkieNotHeldSFX;
     public AudioClip switchWalkieTalkiePowerOn;
-
-    public override void ItemActivate(bool used, bool buttonDown = true) => SwitchWalkieTalkieOn(used);
 
     public void SwitchWalkieTalkieOn(bool on)
     {

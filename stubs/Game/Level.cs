@@ -110,7 +110,6 @@ public class SpawnableMapObject
 {
     public GameObject prefabToSpawn;
     public int count;
-    public bool spawnFacingWall;
 }
 
 /// <summary>An interior the dungeon generator can build.</summary>
@@ -142,13 +141,11 @@ public class EnemyBehaviourState
     public string name;
     public AudioClip VoiceClip;
     public AudioClip SFXClip;
-    public bool playOneShotVoice;
 }
 
 public enum CauseOfDeath
 {
     Unknown,
-    Bludgeoning,
     Gunshots,
     Blast,
     Mauling,

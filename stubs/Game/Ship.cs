@@ -21,8 +21,6 @@ public class ShipLights : NetworkBehaviour
         areLightsOn = setLightsOn;
         foreach (var l in lights) if (l != null) l.enabled = setLightsOn;
     }
-
-    public void ToggleShipLights() => SetShipLightsServerRpc(!areLightsOn);
 }
 
 public class HangarShipDoor : NetworkBehaviour

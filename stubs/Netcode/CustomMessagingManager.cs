@@ -23,19 +23,6 @@ namespace Unity.Netcode
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
             => _manager.SendNamed(messageName, clientId, messageStream.ToArray());
 
-        public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-        {
-            if (clientIds == null) throw new ArgumentNullException(nameof(clientIds));
-            byte[] payload = messageStream.ToArray();
-            for (int i = 0; i < clientIds.Count; i++) _manager.SendNamed(messageName, clientIds[i], payload);
-        }
-
-        public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-        {
-            if (!_manager.IsServer) { Debug.LogError("[Netcode] Only the server can send a named message to all clients."); return; }
-            SendNamedMessage(messageName, new List<ulong>(_manager.ConnectedClientsIds), messageStream, networkDelivery);
-        }
-
         // Called from NetworkManager.Update for each message received (or sent to itself).
         internal void Dispatch(string name, ulong sender, byte[] payload)
         {

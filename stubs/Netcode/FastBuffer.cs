@@ -37,22 +37,11 @@ namespace Unity.Netcode
             _h = new BufferHandle { Data = new byte[size], MaxCapacity = maxSize < size ? size : maxSize };
         }
 
-        public bool IsInitialized => _h != null && _h.Data != null;
-        public int Position => _h.Position;
         public int Length => Math.Max(_h.Length, _h.Position);
-        public int Capacity => _h.Live.Length;
-        public int MaxCapacity => _h.MaxCapacity;
 
         public void Dispose()
         {
             if (_h != null) _h.Data = null;
-        }
-
-        public void Seek(int where)
-        {
-            if (where < 0 || where > Length) throw new ArgumentOutOfRangeException(nameof(where));
-            _h.Length = Length;
-            _h.Position = where;
         }
 
         // Room for `bytes` more at the position, growing the buffer up to MaxCapacity.
@@ -77,25 +66,10 @@ namespace Unity.Netcode
             return span;
         }
 
-        public void WriteByte(byte value) => Take(1)[0] = value;
         public void WriteByteSafe(byte value) => Take(1)[0] = value;
-
-        public void WriteBytes(byte[] value, int size = -1, int offset = 0)
-        {
-            if (size < 0) size = value.Length - offset;
-            new ReadOnlySpan<byte>(value, offset, size).CopyTo(Take(size));
-        }
-        public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0) => WriteBytes(value, size, offset);
 
         public void WriteValue<T>(in T value) where T : unmanaged => MemoryMarshal.Write(Take(Unsafe.SizeOf<T>()), in value);
         public void WriteValueSafe<T>(in T value) where T : unmanaged => WriteValue(in value);
-
-        public void WriteValue<T>(T[] value) where T : unmanaged
-        {
-            WriteValue(value.Length);
-            MemoryMarshal.AsBytes(new ReadOnlySpan<T>(value)).CopyTo(Take(value.Length * Unsafe.SizeOf<T>()));
-        }
-        public void WriteValueSafe<T>(T[] value) where T : unmanaged => WriteValue(value);
 
         public void WriteValue(string s, bool oneByteChars = false)
         {
@@ -129,10 +103,6 @@ namespace Unity.Netcode
             _h = new BufferHandle { Data = copy, Length = length, MaxCapacity = length };
         }
 
-        public FastBufferReader(FastBufferWriter writer, Allocator copyAllocator, int length = -1, int offset = 0)
-            : this(writer.ToArray(), copyAllocator, length, offset) { }
-
-        public bool IsInitialized => _h != null && _h.Data != null;
         public int Position => _h.Position;
         public int Length => _h.Length;
 
@@ -158,22 +128,10 @@ namespace Unity.Netcode
             return span;
         }
 
-        public void ReadByte(out byte value) => value = Take(1)[0];
         public void ReadByteSafe(out byte value) => value = Take(1)[0];
-
-        public void ReadBytes(ref byte[] value, int size, int offset = 0) => Take(size).CopyTo(new Span<byte>(value, offset, size));
-        public void ReadBytesSafe(ref byte[] value, int size, int offset = 0) => ReadBytes(ref value, size, offset);
 
         public void ReadValue<T>(out T value) where T : unmanaged => value = MemoryMarshal.Read<T>(Take(Unsafe.SizeOf<T>()));
         public void ReadValueSafe<T>(out T value) where T : unmanaged => ReadValue(out value);
-
-        public void ReadValue<T>(out T[] value) where T : unmanaged
-        {
-            ReadValue(out int count);
-            if (count < 0) throw new OverflowException("Reading an array of negative length");
-            value = MemoryMarshal.Cast<byte, T>(Take(count * Unsafe.SizeOf<T>())).ToArray();
-        }
-        public void ReadValueSafe<T>(out T[] value) where T : unmanaged => ReadValue(out value);
 
         public void ReadValue(out string s, bool oneByteChars = false)
         {
@@ -186,12 +144,5 @@ namespace Unity.Netcode
             s = new string(chars);
         }
         public void ReadValueSafe(out string s, bool oneByteChars = false) => ReadValue(out s, oneByteChars);
-
-        public byte[] ToArray()
-        {
-            byte[] copy = new byte[_h.Length];
-            Array.Copy(_h.Live, copy, copy.Length);
-            return copy;
-        }
     }
 }

@@ -18,14 +18,8 @@ namespace Unity.Netcode
         }
 
         public NetworkManager NetworkManager => NetworkManager.Singleton;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public bool IsOwnedByServer => NetworkObject != null && NetworkObject.IsOwnedByServer;
-        public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
-        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : NetworkManager.ServerClientId;
-        public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
 
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }

@@ -14,7 +14,6 @@ namespace Unity.Netcode
 
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
-        public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
 
         private NetworkManager ServerOrThrow(string what)
         {

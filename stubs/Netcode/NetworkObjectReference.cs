@@ -16,14 +16,6 @@ namespace Unity.Netcode
             NetworkObjectId = networkObject.NetworkObjectId;
         }
 
-        public NetworkObjectReference(GameObject gameObject)
-        {
-            if (gameObject == null) throw new ArgumentNullException(nameof(gameObject));
-            NetworkObject no = gameObject.GetComponent<NetworkObject>();
-            if (no == null) throw new ArgumentException("Cannot create NetworkObjectReference from GameObject without a NetworkObject component.");
-            this = new NetworkObjectReference(no);
-        }
-
         public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
         {
             if (networkManager == null) networkManager = NetworkManager.Singleton;
@@ -34,7 +26,6 @@ namespace Unity.Netcode
         }
 
         public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
-        public static implicit operator NetworkObjectReference(GameObject gameObject) => new NetworkObjectReference(gameObject);
         public static implicit operator NetworkObject(NetworkObjectReference r) => r.TryGet(out NetworkObject no) ? no : null;
         public static implicit operator GameObject(NetworkObjectReference r) => r.TryGet(out NetworkObject no) ? no.gameObject : null;
     }
