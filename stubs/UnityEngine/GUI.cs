@@ -8,23 +8,17 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
-    public enum ScaleMode { StretchToFill = 0, ScaleAndCrop = 1, ScaleToFit = 2 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextClipping { Overflow, Clip }
+    public enum EventType { Repaint = 7, Layout = 8, Ignore = 11 }
+    public enum ScaleMode { ScaleToFit = 2 }
+    public enum TextAnchor { UpperCenter }
+    public enum FontStyle { }
+    public enum TextClipping { }
 
     public sealed class Event
     {
         public EventType type;
-        public Vector2 mousePosition;
-        public KeyCode keyCode;
-        public char character;
         public static Event current { get; internal set; } = new Event { type = EventType.Ignore };
-        public void Use() => type = EventType.Used;
     }
-
-    public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Delete = 127, UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276, End = 279 }
 
     public class RectOffset
     {
@@ -72,14 +66,11 @@ namespace UnityEngine
         }
         private static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { textColor = s.textColor, background = s.background };
         private static RectOffset Copy(RectOffset r) => new RectOffset(r.left, r.right, r.top, r.bottom);
-        public static implicit operator GUIStyle(string str) => GUI.skin.FindStyle(str) ?? new GUIStyle();
-        public static GUIStyle none => new GUIStyle();
 
         // Plain metrics: every character half the font size wide, a line 1.25 font sizes high.
         private int Size => fontSize > 0 ? fontSize : 13;
         private float LineHeight => Mathf.Ceil(Size * 1.25f);
         internal string Plain(string text) => richText && text != null ? Regex.Replace(text, "<[^<>]+>", "") : text ?? "";
-        public float lineHeight => LineHeight;
         public Vector2 CalcSize(GUIContent content)
         {
             var lines = Plain(content?.text).Split('\n');
@@ -102,32 +93,14 @@ namespace UnityEngine
 
     public class GUIContent
     {
-        public string text = "", tooltip = "";
-        public Texture image;
-        public GUIContent() { }
+        public string text = "";
         public GUIContent(string text) { this.text = text ?? ""; }
-        public GUIContent(string text, string tooltip) { this.text = text ?? ""; this.tooltip = tooltip ?? ""; }
-        public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(GUIContent src) { text = src.text; tooltip = src.tooltip; image = src.image; }
-        public static GUIContent none => new GUIContent("");
     }
 
     public sealed class GUISkin : ScriptableObject
     {
-        public Font font;
         public GUIStyle box = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter, padding = new RectOffset(4, 4, 4, 4) };
         public GUIStyle label = new GUIStyle { name = "label", padding = new RectOffset(0, 0, 3, 3), wordWrap = true };
-        public GUIStyle button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3) };
-        public GUIStyle textField = new GUIStyle { name = "textfield", padding = new RectOffset(3, 3, 3, 3) };
-        public GUIStyle toggle = new GUIStyle { name = "toggle" };
-        public GUIStyle window = new GUIStyle { name = "window", padding = new RectOffset(8, 8, 18, 8) };
-        public GUIStyle FindStyle(string styleName)
-        {
-            foreach (var s in new[] { box, label, button, textField, toggle, window })
-                if (string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-            return null;
-        }
-        public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? new GUIStyle();
     }
 
     public static class GUI
@@ -143,7 +116,6 @@ namespace UnityEngine
         public static Color color = Color.white, backgroundColor = Color.white, contentColor = Color.white;
         public static bool enabled = true, changed;
         public static int depth;
-        public static string tooltip = "";
 
         internal static void BeginFrame() { Drawn.Clear(); }
         internal static void BeginPass(EventType type) { Event.current = new Event { type = type }; s_Recording = type == EventType.Repaint; }
@@ -161,22 +133,9 @@ namespace UnityEngine
         {
             if (s_Recording) Drawn.Add(kind + " " + R(r) + (string.IsNullOrEmpty(text) ? "" : " " + text));
         }
-        private static string Text(GUIContent c) => c == null ? "" : (c.text ?? "") + (c.image != null ? " {" + c.image.name + "}" : "");
 
-        public static void Label(Rect position, string text) => Record("Label", position, text);
         public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text);
-        public static void Label(Rect position, GUIContent content) => Record("Label", position, Text(content));
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record("Label", position, Text(content));
-        public static void Box(Rect position, string text) => Record("Box", position, text);
         public static void Box(Rect position, string text, GUIStyle style) => Record("Box", position, text);
-        public static void Box(Rect position, GUIContent content) => Record("Box", position, Text(content));
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record("Box", position, Text(content));
-        // There is no mouse in the stand-in, so a button is drawn but never clicked.
-        public static bool Button(Rect position, string text) { Record("Button", position, text); return false; }
-        public static bool Button(Rect position, string text, GUIStyle style) { Record("Button", position, text); return false; }
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) { Record("Button", position, Text(content)); return false; }
-        public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true, 0f);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image, scaleMode, true, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image, scaleMode, alphaBlend, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect)
             => Record("DrawTexture", position, image != null ? image.name : "null");

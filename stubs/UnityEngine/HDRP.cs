@@ -1,10 +1,10 @@
-// Stand-in for the High Definition Render Pipeline types the code touches: the extra camera and
-// light data components and the local volumetric fog volume. They only hold settings.
+// Stand-in for the High Definition Render Pipeline types the code touches: the extra camera
+// data component and the local volumetric fog volume. They only hold settings.
 namespace UnityEngine.Rendering.HighDefinition
 {
     public class HDAdditionalCameraData : MonoBehaviour
     {
-        public enum ClearColorMode { Sky, Color, None }
+        public enum ClearColorMode { Sky }
         public ClearColorMode clearColorMode = ClearColorMode.Sky;
         public Color backgroundColorHDR = new Color(0.025f, 0.07f, 0.19f, 0f);
         public bool hasPersistentHistory, customRenderingSettings, clearDepth = true;
@@ -18,13 +18,6 @@ namespace UnityEngine.Rendering.HighDefinition
             data.clearDepth = clearDepth;
             data.volumeLayerMask = volumeLayerMask;
         }
-    }
-
-    public class HDAdditionalLightData : MonoBehaviour
-    {
-        public float intensity = 600f, lightDimmer = 1f, volumetricDimmer = 1f, range = 10f;
-        public bool affectsVolumetric = true;
-        public void SetIntensity(float value) { intensity = value; var l = GetComponent<Light>(); if (l != null) l.intensity = value; }
     }
 
     public struct LocalVolumetricFogArtistParameters

@@ -31,7 +31,6 @@ namespace UnityEngine
             ObjectCreationHandling = ObjectCreationHandling.Replace,
         };
 
-        public static string ToJson(object obj) => ToJson(obj, false);
         public static string ToJson(object obj, bool prettyPrint)
         {
             if (obj == null) return "";
@@ -43,12 +42,6 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(json)) return null;
             try { return JsonConvert.DeserializeObject(json, type, s_Settings); }
-            catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
-        }
-
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            try { JsonConvert.PopulateObject(json, objectToOverwrite, s_Settings); }
             catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
         }
     }
