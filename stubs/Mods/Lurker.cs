@@ -1,6 +1,8 @@
-// Stand-in for a content mod's enemy: the Lurker, an AI class of its own (so the menu files it
-// under this assembly as a modded enemy) with its enemy type, a prefab and a few sounds. Register()
-// adds it to the inside enemies of the moon the ship is at, as a content mod registers its enemies.
+// Stand-in for a content mod's enemy and item: the Lurker, an AI class of its own (so the menu files
+// it under this assembly as a modded enemy) with its enemy type, a prefab and a few sounds, and the
+// Lantern, an item script of its own (a modded item) with its item and prefab. Register() adds the
+// Lurker to the inside enemies of the moon the ship is at and the Lantern to the game's item list,
+// as a content mod registers its enemies and items.
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
@@ -11,6 +13,10 @@ namespace OtherMods
     {
         public AudioClip growlSFX;
         public AudioClip[] clickSFX = new AudioClip[0];
+    }
+
+    public class LanternItem : GrabbableObject
+    {
     }
 
     public static class Lurker
@@ -38,6 +44,16 @@ namespace OtherMods
             prefab.SetActive(true);
             var level = StartOfRound.Instance != null ? StartOfRound.Instance.currentLevel : null;
             if (level != null) level.Enemies.Add(new SpawnableEnemyWithRarity { enemyType = Type, rarity = 15 });
+
+            var lantern = ScriptableObject.CreateInstance<Item>();
+            lantern.name = lantern.itemName = "Lantern";
+            lantern.creditsWorth = 20;
+            lantern.weight = 1.1f;
+            lantern.spawnPrefab = new GameObject("Lantern");
+            lantern.spawnPrefab.AddComponent<NetworkObject>();
+            lantern.spawnPrefab.AddComponent<LanternItem>().itemProperties = lantern;
+            Frames.MakeAsset(lantern.spawnPrefab);
+            if (StartOfRound.Instance != null) StartOfRound.Instance.allItemsList.itemsList.Add(lantern);
         }
     }
 }

@@ -91,12 +91,19 @@ public class DayJobs : WorldTest
         Do("Items", "Spawn item at me", "Tools", "Shovel");
         Said("Shovel spawned at you.");
         Assert.Contains(All<GrabbableObject>(), g => g.itemProperties.itemName == "Shovel" && Dist(g, Me) < 2f);
+        Assert.DoesNotContain(Rows, r => r.StartsWith("Lantern"));
         Do("Items", "Spawn item at me", "Scrap");
         Key("delete");
         var scrap = Items.All().Where(i => i.isScrap).OrderByDescending(i => i.maxValue).ThenBy(i => i.itemName).Select(i => i.itemName).ToArray();
         Assert.Equal(scrap, Rows.Where(scrap.Contains));
+        Assert.DoesNotContain(Rows, r => r.StartsWith("Lantern"));
         Go("Gold bar");
         Assert.Matches(@"^Gold bar \(\$\d+\) spawned at you\.$", Result);
+        // The content mod's own item is the one modded row.
+        Do("Items", "Spawn item at me", "Modded", "Lantern");
+        Said("Lantern spawned at you.");
+        Do("Spawn enemy", "Remove my spawns", "Items");
+        Assert.Empty(All<OtherMods.LanternItem>());
 
         Do("Items");
         Greyed("Spawn scrap near them as bait", "pick a target");
