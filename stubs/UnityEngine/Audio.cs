@@ -31,19 +31,15 @@ namespace UnityEngine
         public float volume = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f;
         public bool mute;
         public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
-        private float m_Started = -1f;
-        private float m_OneShotEnd = -1f;
 
         public void Play()
         {
-            m_Started = Time.time;
             Log.Add("Play " + (clip != null ? clip.name : "null") + " on " + name);
         }
         public void PlayOneShot(AudioClip oneShot) => PlayOneShot(oneShot, 1f);
         public void PlayOneShot(AudioClip oneShot, float volumeScale)
         {
             if (oneShot == null) return;
-            m_OneShotEnd = Mathf.Max(m_OneShotEnd, Time.time + oneShot.length);
             Log.Add("PlayOneShot " + oneShot.name + " on " + name);
         }
     }

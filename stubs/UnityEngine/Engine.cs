@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's global services: Time (the stand-in clock that Frames.Step
-// advances), Random (seedable), Debug (to standard error), Application, Screen and the
+// advances), Random (seedable), Debug (to standard error), Screen and the
 // attributes game scripts carry.
 using System;
 

@@ -1,5 +1,5 @@
 // Stand-in for the Unity Input System: the keyboard (Key enum, KeyControl/ButtonControl with
-// isPressed / wasPressedThisFrame / wasReleasedThisFrame), input actions with bindings and
+// isPressed / wasPressedThisFrame), input actions with bindings and
 // binding overrides (ReadValue computed from the effective paths and the keys held), action
 // maps and assets, and the PlayerInput component. Keys are set by Keyboard.SetKey (stand-in
 // only) and take effect at the next Frames.Step.
@@ -54,7 +54,7 @@ namespace UnityEngine.InputSystem
             public Key keyCode { get; internal set; }
         }
 
-        // ctrlKey / shiftKey / altKey: pressed when either side is.
+        // ctrlKey / shiftKey: pressed when either side is.
         internal sealed class EitherKeyControl : ButtonControl
         {
             internal KeyControl m_A, m_B;

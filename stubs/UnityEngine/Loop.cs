@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's player loop and MonoBehaviour: messages found by name
-// (Awake, OnEnable, Start, Update, LateUpdate, OnGUI, OnDisable, OnDestroy), coroutines and
-// Invoke on the stand-in clock. Frames (stand-in only, not Unity API) is what the launcher and
+// (Awake, OnEnable, Start, Update, LateUpdate, OnGUI, OnDisable, OnDestroy), coroutines
+// on the stand-in clock. Frames (stand-in only, not Unity API) is what the launcher and
 // the tests call to run one frame (Step) or to wipe the world (Reset).
 using System;
 using System.Collections;
@@ -60,7 +60,7 @@ namespace UnityEngine
         public static bool InFrame { get; private set; }
 
         /// <summary>Runs one frame: time, input, due destroys, Start, Update, Invoke, coroutines,
-        /// agents walk, LateUpdate, OnGUI (Layout then Repaint; GUI.Drawn records the Repaint pass), then
+        /// LateUpdate, OnGUI (Layout then Repaint; GUI.Drawn records the Repaint pass), then
         /// coroutines waiting for the end of the frame.</summary>
         public static void Step(float deltaTime = 1f / 60f)
         {
@@ -82,7 +82,6 @@ namespace UnityEngine
                 foreach (var mb in snap) if (Running(mb) && mb.m_Started) Send(mb, "Update");
                 RunInvokes();
                 RunCoroutines(endOfFrame: false);
-                UnityEngine.AI.NavMeshAgent.TickAll(Time.deltaTime);
                 foreach (var mb in snap) if (Running(mb) && mb.m_Started) Send(mb, "LateUpdate");
 
                 GUI.BeginFrame();
@@ -108,7 +107,6 @@ namespace UnityEngine
             foreach (var o in Object.Live.ToArray()) o.m_Destroyed = true;
             Object.Live.Clear();
             s_Behaviours.Clear(); s_Coroutines.Clear(); s_Invokes.Clear(); s_Later.Clear();
-            UnityEngine.AI.NavMeshAgent.s_Agents.Clear();
             AudioSource.Log.Clear();
             Time.Reset();
             Keyboard.current.ResetKeys();
@@ -195,7 +193,7 @@ namespace UnityEngine
             return null;
         }
 
-        /// <summary>Calls a method by name, as SendMessage and Invoke do (one optional argument).</summary>
+        /// <summary>Calls a method by name (one optional argument).</summary>
         internal static object Call(Object target, string name, object arg = null)
         {
             if (arg == null) return Send(target, name);

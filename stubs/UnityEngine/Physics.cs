@@ -1,9 +1,8 @@
-// Stand-in for the Unity engine's physics queries: colliders (box, sphere, capsule, mesh,
-// character controller), Rigidbody, LayerMask with the project's layer names, and Physics
-// Raycast / Linecast / OverlapSphere, which test the enabled colliders' world bounding boxes.
+// Stand-in for the Unity engine's physics queries: colliders (box, mesh,
+// character controller), LayerMask with the project's layer names, and Physics
+// Raycast / Linecast, which test the enabled colliders' world bounding boxes.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {

@@ -24,13 +24,12 @@ namespace UnityEngine
     {
         public int depth;
         public RenderTextureFormat format;
-        private bool m_Created;
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width; this.height = height; this.depth = depth; this.format = format;
         }
-        public bool Create() { m_Created = true; return true; }
-        public void Release() => m_Created = false;
+        public bool Create() { return true; }
+        public void Release() { }
         /// <summary>Stand-in only: how many times a camera rendered into it.</summary>
         public int renderCount { get; internal set; }
     }
@@ -125,7 +124,7 @@ namespace UnityEngine
         public float speed = 1f;
         public void SetBool(string name, bool value) => m_Params[name] = value;
         public bool GetBool(string name) => m_Params.TryGetValue(name, out var v) && v is bool b && b;
-        /// <summary>A trigger stays set until ResetTrigger (there is no state machine to consume it).</summary>
+        /// <summary>A trigger stays set (there is no state machine to consume it).</summary>
         public void SetTrigger(string name) => m_Params[name] = "trigger";
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine's Transform: a parent/children tree with local position,
 // rotation and scale, and the world values computed from the chain of parents.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
