@@ -52,14 +52,13 @@ namespace UnityEngine
     {
         private static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
         private static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
-        private static readonly List<(MonoBehaviour mb, string name, float due, float rate)> s_Invokes = new List<(MonoBehaviour, string, float, float)>();
         private static readonly List<(Object obj, float due)> s_Later = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_Messages = new Dictionary<(Type, string), MethodInfo>();
 
         /// <summary>True while Step is running a frame.</summary>
         public static bool InFrame { get; private set; }
 
-        /// <summary>Runs one frame: time, input, due destroys, Start, Update, Invoke, coroutines,
+        /// <summary>Runs one frame: time, input, due destroys, Start, Update, coroutines,
         /// LateUpdate, OnGUI (Layout then Repaint; GUI.Drawn records the Repaint pass), then
         /// coroutines waiting for the end of the frame.</summary>
         public static void Step(float deltaTime = 1f / 60f)
@@ -80,7 +79,6 @@ namespace UnityEngine
                         if (Send(mb, "Start") is IEnumerator e) mb.StartCoroutine(e);
                     }
                 foreach (var mb in snap) if (Running(mb) && mb.m_Started) Send(mb, "Update");
-                RunInvokes();
                 RunCoroutines(endOfFrame: false);
                 foreach (var mb in snap) if (Running(mb) && mb.m_Started) Send(mb, "LateUpdate");
 
@@ -106,7 +104,7 @@ namespace UnityEngine
                 if (o is GameObject go && !go.m_Destroyed && go.transform.m_Parent == null) Object.DestroyNow(go);
             foreach (var o in Object.Live.ToArray()) o.m_Destroyed = true;
             Object.Live.Clear();
-            s_Behaviours.Clear(); s_Coroutines.Clear(); s_Invokes.Clear(); s_Later.Clear();
+            s_Behaviours.Clear(); s_Coroutines.Clear(); s_Later.Clear();
             AudioSource.Log.Clear();
             Time.Reset();
             Keyboard.current.ResetKeys();
@@ -163,7 +161,6 @@ namespace UnityEngine
         internal static void DestroyMessage(MonoBehaviour mb)
         {
             StopCoroutine(mb, null, null);
-            CancelInvoke(mb, null);
             if (mb.m_Awoken) Send(mb, "OnDestroy");
             s_Behaviours.Remove(mb);
         }
@@ -193,33 +190,8 @@ namespace UnityEngine
             return null;
         }
 
-        /// <summary>Calls a method by name (one optional argument).</summary>
-        internal static object Call(Object target, string name, object arg = null)
-        {
-            if (arg == null) return Send(target, name);
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-                foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (m.Name == name && m.GetParameters().Length == 1)
-                    {
-                        try { return m.Invoke(target, new[] { arg }); }
-                        catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); return null; }
-                    }
-            return null;
-        }
-
-        // ---- invoke ----
-        internal static void CancelInvoke(MonoBehaviour mb, string name) => s_Invokes.RemoveAll(i => i.mb == mb && (name == null || i.name == name));
-        private static void RunInvokes()
-        {
-            foreach (var inv in s_Invokes.ToArray())
-            {
-                if (Time.time < inv.due || !s_Invokes.Contains(inv)) continue;
-                s_Invokes.Remove(inv);
-                if (inv.mb.m_Destroyed) continue;
-                if (inv.rate > 0f) s_Invokes.Add((inv.mb, inv.name, inv.due + inv.rate, inv.rate));
-                Send(inv.mb, inv.name);
-            }
-        }
+        /// <summary>Calls a message by name.</summary>
+        internal static object Call(Object target, string name) => Send(target, name);
 
         // ---- coroutines ----
         internal static Coroutine StartCoroutine(MonoBehaviour mb, IEnumerator routine)
