@@ -145,8 +145,7 @@ namespace DefinitelyNotCheats
         {
             var t = Read(ev, "Type");
             // Unknown types sort in the middle, with the neutral ones.
-            try { return t == null ? 2 : Convert.ToInt32(t); }
-            catch { return 2; }
+            return t == null ? 2 : Convert.ToInt32(t);
         }
 
         /// <summary>"Very good", "Good", "Neutral", "Bad" or "Very bad", from BCM's type name.</summary>
@@ -241,7 +240,6 @@ namespace DefinitelyNotCheats
         internal static string GiveSkillPoints(PlayerControllerB player, int n)
         {
             if (!Lp.Present) return LpMissing() + ".";
-            if (player == null) return "Nobody to give them to.";
             object total;
             // LP keeps points per Steam account.
             if (!Lp.TryCall("AddPoints", out total, player.playerSteamId, n)) return "LP couldn't do that (see the log).";

@@ -240,9 +240,6 @@ namespace DefinitelyNotCheats
             catch (Exception e)
             {
                 Plugin.Log.LogWarning("DNC: " + def.Id + " failed: " + e);
-                // Most handlers take "them" for granted: say so rather than quote the null.
-                if (e is NullReferenceException && c.Target == null)
-                    return args.GetInt("t", -1) >= 0 ? "Their player is gone (dead or left)." : "Pick a target first.";
                 return "Failed: " + e.Message;
             }
         }

@@ -92,7 +92,6 @@ namespace DefinitelyNotCheats
             y += _rowH;
             GUI.contentColor = old;
             if (_result != null) GUI.Label(new Rect(x, y, w, _resultH), "» " + _result, _smallStyle);
-            GUI.contentColor = old;
         }
 
         private void Rebuild(Navigator nav)
@@ -130,16 +129,12 @@ namespace DefinitelyNotCheats
 
         private static Row RowFor(Node n, bool cursor)
         {
-            string text, reason;
-            // A row that fails to say what it is shows why instead of breaking the whole menu.
-            try { text = n.Text; } catch (Exception e) { text = "(" + e.Message + ")"; }
-            try { reason = n.Disabled?.Invoke(); } catch (Exception e) { reason = e.Message; }
+            string text = n.Text, reason = n.Disabled?.Invoke();
             var sb = new StringBuilder(cursor ? "> " : "  ");
             sb.Append(text);
             if (n.IsValue)
             {
-                string v;
-                try { v = n.ValueText != null ? n.ValueText() : ""; } catch (Exception e) { v = e.Message; }
+                string v = n.ValueText != null ? n.ValueText() : "";
                 sb.Append(": ‹ ").Append(v).Append(" ›");
             }
             else if (n.IsGroup) sb.Append(" ›");

@@ -60,9 +60,6 @@ namespace DefinitelyNotCheats
                 ? settings.playerInput.actions.FindAction("Move") : null;
             Vector2 input;
             if (move != null) input = move.ReadValue<Vector2>();
-            else if (kb != null)
-                input = new Vector2((kb[Key.D].isPressed ? 1f : 0f) - (kb[Key.A].isPressed ? 1f : 0f),
-                                    (kb[Key.W].isPressed ? 1f : 0f) - (kb[Key.S].isPressed ? 1f : 0f));
             else input = Vector2.zero;
             var look = p.gameplayCamera != null ? p.gameplayCamera.transform : p.transform;
             var dir = look.forward * input.y + look.right * input.x;

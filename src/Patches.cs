@@ -85,9 +85,6 @@ namespace DefinitelyNotCheats
         internal static void IgnoreFor(EnemyAI e, int player, float seconds)
         {
             if (e == null) return;
-            // Windows that ran out are dropped here, so enemies long gone don't pile up.
-            foreach (var k in new List<(EnemyAI, int)>(_ignoreUntil.Keys))
-                if (_ignoreUntil[k] <= Time.time) _ignoreUntil.Remove(k);
             _ignoreUntil[(e, player)] = Time.time + seconds;
         }
 

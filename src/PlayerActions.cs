@@ -402,17 +402,12 @@ namespace DefinitelyNotCheats
                 {
                     var t = c.Target;
                     if (t == null || t == me) return "Pick another player first.";
-                    if (t.isPlayerDead) return t.playerUsername + " is dead.";
                     return TeleportMe(me, t.transform.position, t.isInsideFactory, "to " + t.playerUsername);
                 }
                 if (to == "ship")
                 {
-                    var so = StartOfRound.Instance;
-                    if (so == null) return "There's no ship.";
                     // Their own spawn spot on the ship's floor, as at the start of a game.
-                    int i = (int)me.playerClientId;
-                    Vector3 spot = so.playerSpawnPositions != null && i < so.playerSpawnPositions.Length && so.playerSpawnPositions[i] != null
-                        ? so.playerSpawnPositions[i].position : so.elevatorTransform.position;
+                    var spot = StartOfRound.Instance.playerSpawnPositions[(int)me.playerClientId].position;
                     return TeleportMe(me, spot, false, "to the ship");
                 }
                 var why = Game.NotOnMoon();
@@ -439,7 +434,7 @@ namespace DefinitelyNotCheats
                     }
                     case "inside":
                     {
-                        var nodes = rm != null && rm.insideAINodes != null ? rm.insideAINodes.Where(n => n != null).ToList() : new List<GameObject>();
+                        var nodes = rm.insideAINodes.Where(n => n != null).ToList();
                         if (nodes.Count == 0) return "There's no inside to go to here.";
                         var spot = rm.GetNavMeshPosition(nodes[UnityEngine.Random.Range(0, nodes.Count)].transform.position);
                         return TeleportMe(me, spot, true, "to a random spot inside");
@@ -470,8 +465,8 @@ namespace DefinitelyNotCheats
             {
                 var held = c.RequesterPlayer != null ? c.RequesterPlayer.currentlyHeldObjectServer : null;
                 if (held == null) return "You aren't holding anything.";
-                string name = held.itemProperties != null ? held.itemProperties.itemName : held.name;
-                if (held.itemProperties == null || !held.itemProperties.requiresBattery) return "Your " + name + " has no battery.";
+                string name = held.itemProperties.itemName;
+                if (!held.itemProperties.requiresBattery) return "Your " + name + " has no battery.";
                 held.SyncBatteryServerRpc(100);
                 return "Your " + name + "'s battery is full.";
             });

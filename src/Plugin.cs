@@ -30,16 +30,15 @@ namespace DefinitelyNotCheats
             Settings.Load();
             Access.Init(this);
 
-            // Each registration on its own, so one that fails leaves the rest working.
-            Register("player actions", PlayerActions.Register);
-            Register("world actions", WorldActions.Register);
-            Register("world fx", WorldFx.Register);
-            Register("scare fx", ScareFx.Register);
-            Register("combos", Combos.Register);
-            Register("spawns", Spawns.Register);
-            Register("grab escape", GrabEscape.Register);
-            Register("Mimic+ menu", MimicMenu.Register);
-            Register("mod menus", ModMenus.Register);
+            PlayerActions.Register();
+            WorldActions.Register();
+            WorldFx.Register();
+            ScareFx.Register();
+            Combos.Register();
+            Spawns.Register();
+            GrabEscape.Register();
+            MimicMenu.Register();
+            ModMenus.Register();
 
             if (!_patched)
             {
@@ -59,12 +58,6 @@ namespace DefinitelyNotCheats
 
             Log.LogInfo(Name + " " + Version + " loaded: " + DNC.Count + " actions, " + FxRunner.Kinds.Count
                 + " fx kinds. Menu: Ctrl+Shift+\\ (or Ctrl+Shift+End).");
-        }
-
-        static void Register(string what, Action register)
-        {
-            try { register(); }
-            catch (Exception e) { Log.LogWarning("DNC: " + what + " not registered: " + e.Message); }
         }
     }
 }

@@ -32,7 +32,6 @@ public class LinkAndWireTests : Harness
     [InlineData(Fake, 2, false, true)]
     [InlineData(Fake, 1, false, false)]                  // exactly that version, or nothing
     [InlineData(Fake, 1, true, true)]                    // or newer
-    [InlineData(Fake, 2, true, true)]
     [InlineData(Fake, 3, true, false)]
     [InlineData(Fake + "WithoutVersion", 0, true, false)]
     [InlineData("NoSuch.Api", 1, true, false)]

@@ -72,6 +72,25 @@ public sealed class TwoPcJobs : Harness, IDisposable
         Assert.True(Until(() => Me.drunkness < 0.95f), "the fx still runs here");
     }
 
+    [Fact]
+    public void Job29_InvisibleToThemHidesTheHostsPlayerHere()
+    {
+        var alex = StartOfRound.Instance.allPlayerScripts[0];
+        bool Hidden() => !alex.GetComponentsInChildren<Renderer>(true).Any(r => r.enabled) && alex.movementAudio.mute;
+        Assert.False(Hidden());
+        // On the host: Me (the 14th root row) › Invisible to them: on (Me's 7th row), then off.
+        foreach (var key in new[] { "ctrl+shift+backslash" }.Concat(Enumerable.Repeat("down", 13)).Append("enter")
+                     .Concat(Enumerable.Repeat("down", 6)).Append("enter"))
+            _host.Do("key " + key);
+        Assert.True(Until(Hidden), "the host's player is still seen here");
+        Assert.True(Until(() => _host.Output.Contains("» The others can't see you now (body, held item, footsteps).")));
+        _host.Do("key down");
+        _host.Do("key enter");
+        Assert.True(Until(() => !Hidden()), "the host's player is still hidden here");
+        _host.Do("key enter");
+        Assert.True(Until(() => _host.Output.Contains("» You weren't invisible to them.")));
+    }
+
     // A host whose DNC never answers: its messages are dropped here, from a fresh join on.
     [Fact]
     public void ClientAccess_SilentHostIsNoHostDncThenOldHostDnc()

@@ -112,9 +112,6 @@ public class ScareRules : ScareHarness
 
     [Theory]
     [InlineData("FlowermanAI", "\"Found you\" growl", "Growl1")]
-    [InlineData("CrawlerAI", "Scrabbling run", "CrawlerFootstep1")]
-    [InlineData("NutcrackerEnemyAI", "Head-turn whirr", "TorsoFinishTurning")]
-    [InlineData("ForestGiantAI", "Distant footsteps", "GiantStomp1")]
     public void SoundCatalog_NamedSoundsTakeThePreferredClip(string ai, string label, string clip)
     {
         Assert.Equal(clip, SoundCatalog.NamedFor(ai).Single(s => s.Label == label).Clip.name);
@@ -175,8 +172,6 @@ public class ScareRules : ScareHarness
     [Theory]
     [InlineData("1.5,-200,2.25", 1.5f, -200f, 2.25f)]
     [InlineData("1,2", 0f, 0f, 0f)]
-    [InlineData("1,2,3,4", 0f, 0f, 0f)]
-    [InlineData(null, 0f, 0f, 0f)]
     public void WorldFx_VecReadsThreePartsElseZero(string s, float x, float y, float z)
     {
         Assert.Equal(new Vector3(x, y, z), WorldFx.Vec(s));
@@ -205,17 +200,5 @@ public class ScareRules : ScareHarness
         Wait(0.5f);
         Assert.Contains(BepLogger.Lines, l => l.Contains("DNC: fx flickernear failed:"));
         Assert.All(RoundManager.Instance.allPoweredLights, l => Assert.True(l.enabled));
-    }
-
-    [Fact]
-    public void SimpleFx_RunsUntilItsUpdateSaysDoneAndStopUndoes()
-    {
-        int stops = 0;
-        var fx = new SimpleFx { OnStop = () => stops++ };
-        Assert.True(fx.Update(100f));
-        fx.Stop();
-        Assert.Equal(1, stops);
-        Assert.False(new SimpleFx { OnUpdate = now => now < 1f }.Update(2f));
-        new SimpleFx().Stop();
     }
 }

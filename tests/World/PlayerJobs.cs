@@ -98,18 +98,6 @@ public class PlayerJobs : WorldTest
     }
 
     [Fact]
-    public void Job29_InvisibleToThemOnAndOff()
-    {
-        Do("Me", "Invisible to them: on");
-        Said("Invisible to the others (nobody else is here yet).");
-        Assert.True(DNC.HostFx.HasKind("invisible-0"));
-        Go("Invisible to them: off");
-        Said("The others can see you again.");
-        Go("Invisible to them: off");
-        Said("You weren't invisible to them.");
-    }
-
-    [Fact]
     public void Job29_TeleportAcrossTheDoors()
     {
         Do("Me", "Teleport to");

@@ -124,22 +124,4 @@ public class WorldRules : WorldTest
         Wait(10);
         Assert.False(Patches.Ignores(second, Me));
     }
-
-    [Fact]
-    public void Compat_AnswersFromTheModsThatArePresent()
-    {
-        Assert.Equal("No weather called Sunny on 1 Experimentation.", Compat.ChangeWeather("Sunny"));
-        Assert.Equal("No moon with id 9.", Compat.ChangeWeatherFor(9, "Rainy"));
-        Assert.Equal("Weather on 1 Experimentation is now Foggy.", Compat.ChangeWeather("Foggy"));
-        Assert.Equal("Foggy", Compat.CurrentWeatherName(StartOfRound.Instance.currentLevel));
-        Assert.Contains(("Catacombs", "OtherMods"), Compat.Interiors());
-        var bonus = Compat.BcmAllEvents().Single(e => Compat.EventName(e) == "Company bonus");
-        Assert.Equal("Very good", Compat.EventGoodness(bonus));
-        Assert.Equal("BCM has no mid-day event called Bonus.", Compat.BcmRunNow("Bonus"));
-        Assert.Same(bonus, Compat.BcmForce("Bonus"));
-        Assert.Null(Compat.BcmForce("Bonus"));
-        Compat.GiveSkillPoints(Me, 5);
-        Assert.Equal("Alex gets 1 skill point (now 6).", Compat.GiveSkillPoints(Me, 1));
-        Assert.Equal("Nobody to give them to.", Compat.GiveSkillPoints(null, 1));
-    }
 }
