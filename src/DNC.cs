@@ -108,8 +108,10 @@ namespace DefinitelyNotCheats
         // Silent requests sent to the host and not yet answered: their answer goes to the log, under this path.
         static readonly Dictionary<int, string> _silentReplies = new Dictionary<int, string>();
 
-        // A client's own host effects, as the host last reported them.
-        static List<Effect> _hostViews = new List<Effect>();
+        // A client's own host effects, as the host last reported them, and when: their Remaining
+        // counts from then.
+        static List<EffectView> _hostViews = new List<EffectView>();
+        static float _hostViewsAt;
 
         // The order effects were first seen in, so the Active list can put the newest first
         // across the two registries.
@@ -311,22 +313,31 @@ namespace DefinitelyNotCheats
             float now = Time.time;
             ulong me = Game.LocalClientId;
             var rows = new List<(long seen, (string, int, bool, float) row)>();
-            Collect(rows, LocalFx.ForOwner(me), false, now);
-            Collect(rows, RunsHere() ? HostFx.ForOwner(me) : _hostViews, true, now);
+            Collect(rows, LocalFx.Views(me, now), false);
+            Collect(rows, RunsHere() ? HostFx.Views(me, now) : HostViewsNow(now), true);
             return rows.OrderByDescending(r => r.seen).Select(r => r.row).ToList();
         }
 
-        static void Collect(List<(long, (string, int, bool, float))> rows, List<Effect> list, bool onHost, float now)
+        static void Collect(List<(long, (string, int, bool, float))> rows, List<EffectView> list, bool onHost)
         {
             // Oldest first, so effects seen for the first time together keep their own order.
             for (int i = list.Count - 1; i >= 0; i--)
             {
-                var e = list[i];
-                if (!_seen.TryGetValue((onHost, e.Id), out long seen)) _seen[(onHost, e.Id)] = seen = _nextSeen++;
-                float left = e.EndTime == Effect.Until || e.EndTime == Effect.Waiting ? e.EndTime : e.EndTime - now;
-                rows.Add((seen, (e.Describe(now), e.Id, onHost, left)));
+                var v = list[i];
+                if (!_seen.TryGetValue((onHost, v.Id), out long seen)) _seen[(onHost, v.Id)] = seen = _nextSeen++;
+                rows.Add((seen, (v.Text, v.Id, onHost, v.Remaining)));
             }
         }
+
+        // The host's views as of now: a timed one has run down since they came, and says so.
+        static List<EffectView> HostViewsNow(float now) => _hostViews.Select(v =>
+        {
+            var e = new Effect { Label = v.Label, Target = v.Target, WaitingText = v.WaitingText,
+                EndTime = float.IsInfinity(v.Remaining) ? v.Remaining : _hostViewsAt + v.Remaining };
+            v.Text = e.Describe(now);
+            if (!float.IsInfinity(v.Remaining)) v.Remaining = e.EndTime - now;
+            return v;
+        }).ToList();
 
         internal static void StopActive(int id, bool onHost)
         {
@@ -343,9 +354,10 @@ namespace DefinitelyNotCheats
         }
 
         /// <summary>A client: its host effects as the host reports them.</summary>
-        internal static void SetHostViews(List<Effect> views)
+        internal static void SetHostViews(List<EffectView> views)
         {
             _hostViews = views;
+            _hostViewsAt = Time.time;
             MenuView.Dirty = true;
         }
 
@@ -369,7 +381,7 @@ namespace DefinitelyNotCheats
                 Spawns.Clear();
                 Doors.Clear();
                 InsideState.Clear();
-                _hostViews = new List<Effect>();
+                _hostViews = new List<EffectView>();
                 _silentReplies.Clear();
                 _seen.Clear();
             }

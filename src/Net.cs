@@ -160,9 +160,9 @@ namespace DefinitelyNotCheats
             foreach (ulong client in ClientsWithDnc)
             {
                 if (client == nm.LocalClientId) continue;
-                var mine = DNC.HostFx.ForOwner(client);
+                var mine = DNC.HostFx.Views(client, now);
                 var sig = new System.Text.StringBuilder();
-                foreach (var e in mine) sig.Append(e.Id).Append('|').Append(e.Label).Append('|').Append(e.Target).Append('|').Append(e.EndTime).Append(';');
+                foreach (var v in mine) sig.Append(v.Id).Append('|').Append(v.Label).Append('|').Append(v.Target).Append('|').Append(now + v.Remaining).Append(';');
                 string s = sig.ToString();
                 if (_sentActive.TryGetValue(client, out var last) && last == s) continue;
                 _sentActive[client] = s;
@@ -170,14 +170,13 @@ namespace DefinitelyNotCheats
                 {
                     w.WriteByteSafe(FxActive);
                     w.WriteValueSafe(mine.Count);
-                    foreach (var e in mine)
+                    foreach (var v in mine)
                     {
-                        float left = e.EndTime == Effect.Until || e.EndTime == Effect.Waiting ? e.EndTime : e.EndTime - now;
-                        w.WriteValueSafe(e.Id);
-                        w.WriteValueSafe(e.Label ?? "");
-                        w.WriteValueSafe(e.Target ?? "");
-                        w.WriteValueSafe(e.WaitingText ?? "");
-                        w.WriteValueSafe(left);
+                        w.WriteValueSafe(v.Id);
+                        w.WriteValueSafe(v.Label ?? "");
+                        w.WriteValueSafe(v.Target ?? "");
+                        w.WriteValueSafe(v.WaitingText ?? "");
+                        w.WriteValueSafe(v.Remaining);
                     }
                 });
             }
@@ -264,8 +263,7 @@ namespace DefinitelyNotCheats
                     case FxActive:
                     {
                         r.ReadValueSafe(out int n);
-                        float now = Time.time;
-                        var views = new List<Effect>();
+                        var views = new List<EffectView>();
                         for (int i = 0; i < n; i++)
                         {
                             r.ReadValueSafe(out int id);
@@ -273,11 +271,7 @@ namespace DefinitelyNotCheats
                             r.ReadValueSafe(out string target);
                             r.ReadValueSafe(out string waiting);
                             r.ReadValueSafe(out float left);
-                            views.Add(new Effect
-                            {
-                                Id = id, Label = label, Target = target, WaitingText = waiting.Length > 0 ? waiting : null,
-                                EndTime = float.IsInfinity(left) ? left : now + left,
-                            });
+                            views.Add(new EffectView { Id = id, Label = label, Target = target, WaitingText = waiting.Length > 0 ? waiting : null, Remaining = left });
                         }
                         DNC.SetHostViews(views);
                         break;
