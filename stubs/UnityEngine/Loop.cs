@@ -180,7 +180,7 @@ namespace UnityEngine
             return m;
         }
 
-        private static object Send(Object target, string name)
+        internal static object Send(Object target, string name)
         {
             var m = Find(target.GetType(), name);
             if (m == null) return null;
@@ -189,9 +189,6 @@ namespace UnityEngine
             catch (Exception e) { Debug.LogException(e); }
             return null;
         }
-
-        /// <summary>Calls a message by name.</summary>
-        internal static object Call(Object target, string name) => Send(target, name);
 
         // ---- coroutines ----
         internal static Coroutine StartCoroutine(MonoBehaviour mb, IEnumerator routine)

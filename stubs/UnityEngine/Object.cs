@@ -221,8 +221,8 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
-            Frames.Call(so, "Awake");
-            Frames.Call(so, "OnEnable");
+            Frames.Send(so, "Awake");
+            Frames.Send(so, "OnEnable");
             return so;
         }
     }
