@@ -267,7 +267,9 @@ internal static class WorldFx
     {
         if (!on)
         {
-            var rs = new List<Renderer>();
+            // A second hide while the first is on adds to the lists the first recorded, so
+            // showing the exit still turns those back on.
+            var rs = _hiddenRenderers.TryGetValue(e, out var hiddenBefore) ? hiddenBefore : new List<Renderer>();
             // Only renderers enabled now are recorded, so showing the exit never turns on ones
             // that were already off.
             foreach (var r in e.GetComponentsInChildren<Renderer>(true)) if (r.enabled) rs.Add(r);
@@ -280,7 +282,7 @@ internal static class WorldFx
             foreach (var r in rs) r.enabled = false;
             _hiddenRenderers[e] = rs;
             int layer = LayerMask.NameToLayer("InteractableObject");
-            var cols = new List<Collider>();
+            var cols = _hiddenColliders.TryGetValue(e, out var disabledBefore) ? disabledBefore : new List<Collider>();
             foreach (var t in e.GetComponentsInChildren<InteractTrigger>(true)) t.interactable = false;
             var ts = Traverse.Create(e).Field("triggerScript").GetValue<InteractTrigger>();
             if (ts != null) ts.interactable = false;

@@ -25,7 +25,7 @@ namespace DefinitelyNotCheats
             if (Time.unscaledTime < _next) return;
             _next = Time.unscaledTime + 0.25f;
             var lp = Game.Local;
-            if (!PlayerPatches.God || lp == null || lp.isPlayerDead) { _grabbedSince = -1f; return; }
+            if (!PlayerPatches.God || lp == null || lp.isPlayerDead) { _grabbedSince = -1f; _grabber = null; return; }
             var e = Grabber(lp);
             // No grab clears the clock. A different enemy restarts it, so the 3 s must come from
             // one enemy.

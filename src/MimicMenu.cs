@@ -288,7 +288,7 @@ namespace DefinitelyNotCheats
                 // Kind defaults to "yes" when the argument is absent.
                 string kind = Args.Get(c.Args, "kind", "yes");
                 return ArcBool("ForceResponse", null, key, kind) ??
-                       "No checked " + Args.Get(c.Args, "kind") + " line for " + Who(key) + " yet.";
+                       "No checked " + kind + " line for " + Who(key) + " yet.";
             });
             DNC.Register("mimicdistort", Scope.Local, c =>
             {

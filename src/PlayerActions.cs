@@ -137,9 +137,9 @@ namespace DefinitelyNotCheats
                 {
                     ["p"] = WorldFx.Vec(c.Target != null ? c.Target.transform.position : Vector3.zero)
                 });
-                // The power cut lands 2.5 s after the alarm starts; the effect below stays until
-                // stopped, and its Undo turns the power back on.
-                Runner.Instance.StartCoroutine(WorldActions.After(2.5f, () => RoundManager.Instance?.SwitchPower(false)));
+                // The power cut lands 2.5 s after the alarm starts, unless the effect below was
+                // stopped by then; it stays until stopped, and its Undo turns the power back on.
+                Runner.Instance.StartCoroutine(WorldActions.After(2.5f, () => { if (H.HasKind("breaker-off")) RoundManager.Instance?.SwitchPower(false); }));
                 c.AddEffect(H, new Core.Effect
                 {
                     Label = "Fake apparatus pull: power off",

@@ -228,10 +228,11 @@ namespace DefinitelyNotCheats
             // ---- a line for the terminal screen, pending until the fx ends ----
             FxRunner.Kinds["termline"] = a => {
                 // One static slot holds the line, so a later termline replaces an earlier one, and
-                // stopping the effect clears it.
+                // stopping the effect clears it while the line is still its own.
                 PendingTerminalLine = Args.Get(a, "line");
-                PendingTerminalFx = Args.GetInt(a, "_id", -1);
-                return new SimpleFx { OnStop = () => { PendingTerminalLine = null; } };
+                int id = Args.GetInt(a, "_id", -1);
+                PendingTerminalFx = id;
+                return new SimpleFx { OnStop = () => { if (PendingTerminalFx == id) PendingTerminalLine = null; } };
             };
 
             // ---- a blip on your radar for a moment ----
@@ -388,11 +389,11 @@ namespace DefinitelyNotCheats
                 HashSet<Renderer> hidden = new HashSet<Renderer>();
                 Action sweep = () => {
                     foreach (Renderer r in target.GetComponentsInChildren<Renderer>(true))
-                        if (r.enabled && hidden.Add(r)) r.enabled = false;
+                        if (r.enabled) { hidden.Add(r); r.enabled = false; }
                     GrabbableObject held = target.currentlyHeldObjectServer;
                     if (held != null)
                         foreach (Renderer r in held.GetComponentsInChildren<Renderer>(true))
-                            if (r.enabled && hidden.Add(r)) r.enabled = false;
+                            if (r.enabled) { hidden.Add(r); r.enabled = false; }
                     // the footstep sound would give them away
                     if (target.movementAudio != null) target.movementAudio.mute = true;
                 };

@@ -237,7 +237,7 @@ namespace DefinitelyNotCheats
         {
             var path = new NavMeshPath();
             if (!NavMesh.CalculatePath(from, to, NavMesh.AllAreas, path))
-                return true;
+                return false;
             if (path.status != NavMeshPathStatus.PathComplete)
                 return false;
             var length = 0f;

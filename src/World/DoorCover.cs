@@ -85,12 +85,12 @@ namespace DefinitelyNotCheats.World
             float texels = DefaultTexelsPerMetre;
             var textureSamples = new List<(Vector3, Vector2)>();
             // Six probes, three on each side, land 0.5, 1 and 1.6 m past the panel's edge at 1.5 m
-            // above the floor.
+            // above the floor. Each starts as far out from the surface as the door probe did.
             foreach (float side in new[] { 1f, -1f })
                 foreach (float out_ in new[] { 0.5f, 1f, 1.6f })
                 {
                     var origin = new Vector3(wallHit.point.x, floor + ProbeOut, wallHit.point.z)
-                                 + facing * ProbeOut + right * side * (width / 2 + out_);
+                                 + facing * surfaceDist + right * side * (width / 2 + out_);
                     if (!Physics.Raycast(origin, -facing, out var hit, 3f, mask, QueryTriggerInteraction.Ignore)) continue;
                     // Rejects anything more than 0.6 m nearer or farther than the door surface,
                     // such as a pillar or a wall behind.

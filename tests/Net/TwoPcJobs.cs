@@ -83,6 +83,9 @@ public sealed class TwoPcJobs : Harness, IDisposable
                      .Concat(Enumerable.Repeat("down", 6)).Append("enter"))
             _host.Do("key " + key);
         Assert.True(Until(Hidden), "the host's player is still seen here");
+        // A renderer the game switches back on is hidden again by the next sweep.
+        alex.GetComponentsInChildren<Renderer>(true)[0].enabled = true;
+        Assert.True(Until(Hidden), "a renderer switched back on stays seen here");
         Assert.True(Until(() => _host.Output.Contains("» The others can't see you now (body, held item, footsteps).")));
         _host.Do("key down");
         _host.Do("key enter");

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using DefinitelyNotCheats.World;
 using UnityEngine;
@@ -5,7 +6,7 @@ using Xunit;
 
 namespace DefinitelyNotCheats.Tests.World;
 
-// The rules the world jobs rest on: Doors, DoorCover, Hazards, InsideState, GrabEscape, Compat.
+// The rules the world jobs rest on: Doors, hidden exits, DoorCover, Hazards, InsideState, GrabEscape.
 public class WorldRules : WorldTest
 {
     [Theory]
@@ -46,6 +47,19 @@ public class WorldRules : WorldTest
         Stand(5f);
         Wait(30f);
         Assert.Null(Doors.LastThrough(Me));
+    }
+
+    [Fact]
+    public void HiddenExits_HiddenTwiceComeBackWhenBothStop()
+    {
+        var exit = All<EntranceTeleport>().First(e => e.entranceId != 0);
+        var shown = exit.GetComponentsInChildren<Renderer>(true).Where(r => r.enabled).ToList();
+        var args = new Dictionary<string, string> { ["which"] = "fire" };
+        FxRunner.StartHere("hideexits", args, 0);
+        FxRunner.StartHere("hideexits", args, 0);
+        Assert.True(shown.Count > 0 && shown.All(r => !r.enabled));
+        FxRunner.StopHere(0);
+        Assert.All(shown, r => Assert.True(r.enabled));
     }
 
     [Theory]
