@@ -121,11 +121,11 @@ namespace DefinitelyNotCheats
         {
             // The new list is built completely and then swapped in at once, so no check ever sees
             // a half-filled list.
-            AccessList l = AccessRules.Parse(_cfg == null ? AccessRules.DefaultValue : _cfg.Value);
+            AccessList parsed = AccessRules.Parse(_cfg == null ? AccessRules.DefaultValue : _cfg.Value);
             // Each change reports its own bad tokens once, not once per lobby or tick.
-            for (int i = 0; i < l.Warnings.Count; i++) Plugin.Log.LogWarning("DNC: " + l.Warnings[i]);
-            List = l;
-            Plugin.Log.LogInfo("DNC: in lobbies you host, DNC can be used by " + l.Describe() + ".");
+            for (int i = 0; i < parsed.Warnings.Count; i++) Plugin.Log.LogWarning("DNC: " + parsed.Warnings[i]);
+            List = parsed;
+            Plugin.Log.LogInfo("DNC: in lobbies you host, DNC can be used by " + parsed.Describe() + ".");
         }
 
         // --------------------------------------------------------- client side: ask "may I?" and apply the verdict
@@ -311,12 +311,12 @@ namespace DefinitelyNotCheats
 
             // The log line is written only when the verdict differs from the last one sent, even
             // on a forced resend.
-            bool firstTime = !_sent.TryGetValue(clientId, out last) || last != want;
+            bool changed = !_sent.TryGetValue(clientId, out last) || last != want;
             _sent[clientId] = want;
             // EncodeVerdict zeroes the reason when the client is allowed.
             byte[] bytes = AccessProto.EncodeVerdict(ok, reason);
             Net.SendFx(clientId, w => WriteBytes(w, bytes));
-            if (firstTime) Plugin.Log.LogInfo("DNC: access for " + name + (steam != 0 ? " (SteamID " + steam + ")" : "") + ": " + (ok ? "allowed" : "not allowed (" + HostReason(reason) + ")"));
+            if (changed) Plugin.Log.LogInfo("DNC: access for " + name + (steam != 0 ? " (SteamID " + steam + ")" : "") + ": " + (ok ? "allowed" : "not allowed (" + HostReason(reason) + ")"));
         }
 
         // A refusal the host logs for itself ("why didn't my SteamID in it work?").
@@ -356,21 +356,21 @@ namespace DefinitelyNotCheats
                     if (requester == nm.LocalClientId) return null;                          // the host uses its own DNC
                     // The isolation screen's count-down reply carries the id of who asked for it (`rq`) and must get
                     // back to them: it runs when that player is allowed.
-                    string a = def == null ? "?" : def.Id;
+                    string action = def == null ? "?" : def.Id;
                     // This is checked before the requester's own verdict, so the reply passes
                     // whenever the player in rq is allowed.
-                    if (a == "isolationreply" && ReplyGoesToAllowed(nm, args)) return null;
+                    if (action == "isolationreply" && ReplyGoesToAllowed(nm, args)) return null;
                     byte reason; ulong steam; string name;
                     if (AllowedRemote(nm, requester, out reason, out steam, out name))
                     {
                         // Local actions only run on the requester's own PC; the host doesn't run them for a client.
-                        if (def != null && def.Scope == Scope.Local) { LogRefusal(requester, name, steam, a, ReasonLocalOnly);
+                        if (def != null && def.Scope == Scope.Local) { LogRefusal(requester, name, steam, action, ReasonLocalOnly);
                                 // A Local action refused for an allowed client doesn't resend its
                                 // verdict; the verdict itself is unchanged.
-                                return "The host refused \"" + a + "\": it only runs on your own PC."; }
+                                return "The host refused \"" + action + "\": it only runs on your own PC."; }
                         return null;                                                        // allowed: DNC.Handle's usual validation is what's left
                     }
-                    LogRefusal(requester, name, steam, a, reason);
+                    LogRefusal(requester, name, steam, action, reason);
                     // This is a forced push, so the same verdict goes out again even if it was
                     // already sent.
                     PushVerdict(nm, requester, false);           // tell it again, straight away, in case it doesn't know
@@ -594,19 +594,19 @@ namespace DefinitelyNotCheats
             {
                 // When unlocked, the caller's own list comes back unchanged.
                 if (list == null || !LockedNow()) return list;
-                List<Core.Node> l = new List<Core.Node>();
+                List<Core.Node> rows = new List<Core.Node>();
                 // The label is empty here because LabelFn supplies the text.
                 Core.Node info = Core.Node.Info("");
                 info.LabelFn = InfoText;                      // re-read each time it's drawn, so the menu isn't stuck on "asking"
-                l.Add(info);
+                rows.Add(info);
                 for (int i = 0; i < list.Count; i++)
                 {
                     Core.Node n = list[i];
                     // The match is by label text, first match only. Without a "Settings" node the
                     // menu holds just the info line.
-                    if (n != null && n.Label == "Settings") { l.Add(n); break; }
+                    if (n != null && n.Label == "Settings") { rows.Add(n); break; }
                 }
-                return l;
+                return rows;
             }
             catch (Exception e)
             {

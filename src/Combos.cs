@@ -108,7 +108,7 @@ namespace DefinitelyNotCheats
                 string id = c.Args.Get("id");
                 // An unknown id makes Array.Find return the default tuple. Its null label then
                 // falls back to the id itself.
-                string label = Array.Find(List, x => x.Id == id).Item2 ?? id;
+                string label = Array.Find(List, x => x.Id == id).Label ?? id;
                 if (id == "hunted" && !c.Target.isInsideFactory) return "They're outside."; // the Bracken is spawned behind them inside
                 var steps = Steps(id);
                 // With no steps, no effect is added.
@@ -118,12 +118,12 @@ namespace DefinitelyNotCheats
                 // Time.time too.
                 float start = Time.time;
                 int next = 0;
-                var host = new Effect
+                var effect = new Effect
                 {
                     Label = "Combo: " + label, Kind = "combo", Target = c.Target.playerUsername,
                     EndTime = start + steps[steps.Count - 1].At + 0.5f, UndoOnExpire = false,
                 };
-                host.Tick = now =>
+                effect.Tick = now =>
                 {
                     // Every overdue step fires in the same tick, so a slow frame delays steps but
                     // never skips them.
@@ -135,9 +135,9 @@ namespace DefinitelyNotCheats
                         var args = new Dictionary<string, string>(s.Args) { ["t"] = target };
                         DNC.InvokeQuiet(s.Action, args);
                     }
-                    if (next >= steps.Count) host.Done = true;
+                    if (next >= steps.Count) effect.Done = true;
                 };
-                c.AddEffect(DNC.LocalFx, host);
+                c.AddEffect(DNC.LocalFx, effect);
                 return label + " started on " + c.Target.playerUsername + ".";
             }, hostOnly: true);
         }

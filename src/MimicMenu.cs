@@ -48,7 +48,7 @@ namespace DefinitelyNotCheats
 
         internal const string TodayKey = "mimicplus-today";
 
-        // Reflection targets, cached by name in M().
+        // Reflection targets, cached by name in Method().
         private static readonly Dictionary<string, System.Reflection.MethodInfo> _methods = new();
 
         private static Type Api
@@ -76,10 +76,10 @@ namespace DefinitelyNotCheats
                     int version = -1;
                     try
                     {
-                        FieldInfo version_field = found.GetField("ApiVersion",
+                        FieldInfo versionField = found.GetField("ApiVersion",
                             BindingFlags.Public | BindingFlags.Static);
-                        if (version_field != null)
-                            version = Convert.ToInt32(version_field.GetValue(null));
+                        if (versionField != null)
+                            version = Convert.ToInt32(versionField.GetValue(null));
                     }
                     catch
                     {
@@ -139,7 +139,7 @@ namespace DefinitelyNotCheats
             return null;
         }
 
-        private static MethodInfo M(string name)
+        private static MethodInfo Method(string name)
         {
             if (_methods.TryGetValue(name, out var cached))
                 return cached;
@@ -153,7 +153,7 @@ namespace DefinitelyNotCheats
 
         private static object Call(string name, params object[] args)
         {
-            MethodInfo method = M(name);
+            MethodInfo method = Method(name);
             if (method == null)
                 throw new MissingMethodException(TypeName, name);
             // Static members, so the target is null. Exceptions from inside the member arrive
@@ -365,7 +365,7 @@ namespace DefinitelyNotCheats
                 return "Mimic+ responder test failed earlier (see the log); off until restart";
             // Both the version and the member's presence are checked, so a version-2 API without
             // the member still greys the row.
-            if (_apiVersion < 2 || M("SimulateDeadTeammate") == null)
+            if (_apiVersion < 2 || Method("SimulateDeadTeammate") == null)
                 return "needs Mimic+ 1.0.4";
             return Missing();  // not host, not running Mimic+, etc.
         }
@@ -574,7 +574,7 @@ namespace DefinitelyNotCheats
             // Only an explicit false counts as a refusal, returned as null so each command can add
             // its own `??` wording. Any other result, including null from a void member, counts as
             // success.
-            if (result is bool done2 && !done2)
+            if (result is bool accepted && !accepted)
                 return null;
             _responderAt = -10f;
             string line = ResponderLine();
@@ -652,9 +652,9 @@ namespace DefinitelyNotCheats
         // self-stopping Mimic+ preview (no Stop row - Mimic+ owns the cleanup).
         private static Node LayerGroup()
         {
-            // Uses M rather than SigOk. The group is left out only when a member name is absent,
+            // Uses Method rather than SigOk. The group is left out only when a member name is absent,
             // while a wrong shape still shows it greyed through ArcMissing.
-            if (Api == null || M("LayerSounds") == null || M("PreviewLayerSound") == null)
+            if (Api == null || Method("LayerSounds") == null || Method("PreviewLayerSound") == null)
                 return null;
             return Node.Group("Preview layer sound", LayerRows,
                 () => ArcMissing("PreviewLayerSound"));

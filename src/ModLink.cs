@@ -68,10 +68,10 @@ namespace DefinitelyNotCheats
                     var version = -1;
                     try
                     {
-                        var @field = found.GetField("ApiVersion", Flags);
+                        var versionField = found.GetField("ApiVersion", Flags);
                         // A missing field or a non-numeric value leaves -1, which fails both
                         // checks for any wanted version of 0 or more.
-                        if (@field != null) version = Convert.ToInt32(@field.GetValue(null));
+                        if (versionField != null) version = Convert.ToInt32(versionField.GetValue(null));
                     }
                     catch
                     {
@@ -96,7 +96,7 @@ namespace DefinitelyNotCheats
 
         internal bool Present { get { return Api != null; } }
 
-        private MethodInfo M(string name)
+        private MethodInfo Method(string name)
         {
             MethodInfo m;
             if (_methods.TryGetValue(name, out m)) return m;
@@ -123,7 +123,7 @@ namespace DefinitelyNotCheats
             result = null;
             try
             {
-                var m = M(name);
+                var m = Method(name);
                 // A missing member is thrown so it goes through Fail and counts like any other
                 // failure.
                 if (m == null) throw new MissingMethodException(_typeName, name);

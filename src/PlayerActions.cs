@@ -331,9 +331,9 @@ namespace DefinitelyNotCheats
 
             DNC.Register("clearweather", Scope.Host, c =>
             {
-                var levelC = StartOfRound.Instance.currentLevel;
+                var level = StartOfRound.Instance.currentLevel;
                 // Picks the first weather on this moon that counts as none.
-                foreach (object w in Compat.PossibleWeathers(levelC))
+                foreach (object w in Compat.PossibleWeathers(level))
                     if (Compat.WeatherIsNone(w)) return Compat.ChangeWeather(Compat.WeatherNameOf(w));
                 return "No clear weather registered.";
             }, false);

@@ -215,10 +215,10 @@ namespace DefinitelyNotCheats
                 _slowFlip = !_slowFlip;
                 // Redraw an open menu every other slow tick; the "Active" and "Today's state" pages
                 // are refreshed and redrawn on every slow tick.
-                string tp = MenuOpen ? MenuTree.Nav.PathText(" › ") : "";
+                string path = MenuOpen ? MenuTree.Nav.PathText(" › ") : "";
                 // A closed menu gives an empty path, so live is false. Matching depends on the
                 // exact " › " separator and page names.
-                bool live = tp == "Active" || tp.EndsWith("Mimic+ › Today's state");
+                bool live = path == "Active" || path.EndsWith("Mimic+ › Today's state");
                 if (MenuOpen && (_slowFlip || live)) { if (live) MenuTree.Nav.Refresh(); MenuView.Dirty = true; }
             }
         }

@@ -165,8 +165,8 @@ namespace DefinitelyNotCheats
                             Mathf.Clamp01((now - start) / 8f)));
                         while (done < should)
                         {
-                            Animator a2 = order[done];
-                            if (a2 != null) { a2.SetBool("on", false); off.Add(a2); }
+                            Animator anim = order[done];
+                            if (anim != null) { anim.SetBool("on", false); off.Add(anim); }
                             done++;
                         }
                         // Never ends by itself; lights stay off until the effect is stopped.
@@ -175,9 +175,9 @@ namespace DefinitelyNotCheats
                     OnStop = () => {
                         // Only lights this effect turned off are switched back, and not once the
                         // power is off for good.
-                        foreach (Animator a2 in off)
-                            if (a2 != null && RoundManager.Instance != null && !RoundManager.Instance.powerOffPermanently)
-                                a2.SetBool("on", true);
+                        foreach (Animator anim in off)
+                            if (anim != null && RoundManager.Instance != null && !RoundManager.Instance.powerOffPermanently)
+                                anim.SetBool("on", true);
                     },
                 };
             };

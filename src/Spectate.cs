@@ -80,13 +80,13 @@ namespace DefinitelyNotCheats
             // A size of 0 gives a quarter of the screen width, 1 gives a third, and anything else
             // gives half. At 1920 wide, size 0 gives 480×270.
             var frac = Settings.Data.spectateSize == 0 ? 0.25f : Settings.Data.spectateSize == 1 ? 1f / 3f : 0.5f;
-            var wDiv = 12f;
+            var margin = 12f;
             var w = Screen.width * frac;
             var h = w * 9f / 16f;
             // Corners 0 and 2 sit left and 0 and 1 sit top. Any other value lands right or bottom,
             // with a 12 px margin.
-            var x = Settings.Data.spectateCorner is 0 or 2 ? wDiv : Screen.width - w - wDiv;
-            var y = Settings.Data.spectateCorner is 0 or 1 ? wDiv : Screen.height - h - wDiv;
+            var x = Settings.Data.spectateCorner is 0 or 2 ? margin : Screen.width - w - margin;
+            var y = Settings.Data.spectateCorner is 0 or 1 ? margin : Screen.height - h - margin;
             // This holds only for corner 0. On a 1080-high screen, y becomes 486.
             if (Settings.Data.spectateCorner is 0 or 1 && Runner.MenuOpen && Settings.Data.menuPosition == 1 && Settings.Data.spectateCorner == 0)
                 y = Screen.height * 0.45f;         // menu owns the top-left, so spectate steps under it

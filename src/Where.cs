@@ -143,15 +143,15 @@ namespace DefinitelyNotCheats
                         foreach (var n in rm.outsideAINodes)
                         {
                             if (n == null) continue;
-                            var pos2 = n.transform.position;
-                            var d = Vector3.Distance(pos2, pos);
+                            var nodePos = n.transform.position;
+                            var d = Vector3.Distance(nodePos, pos);
                             if (d < 12f || d > 40f) continue;
                             // Not on top of them, and not in their face either.
-                            var score = Mathf.Abs(d - 20f) + (CanSee(target, pos2, 10f) ? 15f : 0);
+                            var score = Mathf.Abs(d - 20f) + (CanSee(target, nodePos, 10f) ? 15f : 0);
                             if (score < bestScore)
                             {
                                 bestScore = score;
-                                best = pos2;
+                                best = nodePos;
                                 found = true;
                             }
                         }
@@ -307,20 +307,20 @@ namespace DefinitelyNotCheats
             // Shuffled so repeated calls don't always give the same room.
             Shuffle(candidates);
 
-            foreach (var c0 in candidates)
+            foreach (var candidate in candidates)
             {
-                if (!OnMesh(c0, out var c, 2f)) continue;
-                if (CanSee(target, c, 10f)) continue;
+                if (!OnMesh(candidate, out var spot, 2f)) continue;
+                if (CanSee(target, spot, 10f)) continue;
                 var path = new NavMeshPath();
                 // The distance along the path, NOT the straight line through the wall.
-                if (!NavMesh.CalculatePath(pos, c, NavMesh.AllAreas, path) || path.status != NavMeshPathStatus.PathComplete)
+                if (!NavMesh.CalculatePath(pos, spot, NavMesh.AllAreas, path) || path.status != NavMeshPathStatus.PathComplete)
                     continue;
                 var walk = 0f;
                 var corners = path.corners;
                 for (var i = 1; i < corners.Length; i++)
                     walk += Vector3.Distance(corners[i - 1], corners[i]);
                 if (walk < 15f || walk > 30f) continue;
-                return Ok(c, pos, "in the next room (" + Game.Metres(walk) + " walk from them)");
+                return Ok(spot, pos, "in the next room (" + Game.Metres(walk) + " walk from them)");
             }
 
             return Fail("no room 15-25 m from them");

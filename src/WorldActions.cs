@@ -161,12 +161,12 @@ namespace DefinitelyNotCheats
             {
                 float s = Args.GetFloat(c.Args, "s", 30f);
                 var which = Args.Get(c.Args, "which", "fire");
-                var kind = which == "main" ? "Main entrance hidden" : "Fire exits hidden";
+                var label = which == "main" ? "Main entrance hidden" : "Fire exits hidden";
                 // Stopping the earlier effect of the same kind restarts the timer instead of
                 // stacking two. Main entrance and fire exits use separate kinds.
                 foreach (var e in H.All.Where(e => e.Kind == "hide-" + which).ToList()) H.Stop(e.Id, e.Owner);
-                FxRunner.StartOn(c, Everyone, "hideexits", new Dictionary<string, string> { ["which"] = which }, kind, s, "hide-" + which);
-                return $"{kind} ({Dur(s)}).";
+                FxRunner.StartOn(c, Everyone, "hideexits", new Dictionary<string, string> { ["which"] = which }, label, s, "hide-" + which);
+                return $"{label} ({Dur(s)}).";
             });
 
             DNC.Register("swapexits", Scope.Host, c =>
@@ -190,13 +190,12 @@ namespace DefinitelyNotCheats
             DNC.Register("spawning", Scope.Host, c =>
             {
                 var which = Args.Get(c.Args, "which", "all");
-                // Here on is true when the request switches spawning off; "on=1" is the request to
-                // turn it back on.
-                var on = Args.Get(c.Args, "on", null) != "1";
+                // "on=1" is the request to turn it back on.
+                var off = Args.Get(c.Args, "on", null) != "1";
                 // "all" and any value other than "inside" or "outside" affect both sides.
                 bool inside = which != "outside", outside = which != "inside";
                 string kind = "spawnoff-" + which;
-                if (!on)
+                if (!off)
                 {
                     var n = 0;
                     // "all" re-enables every spawnoff effect, while a single side stops only

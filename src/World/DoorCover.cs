@@ -81,16 +81,16 @@ namespace DefinitelyNotCheats.World
             }
 
             Material material = null;
-            Collider healthy = null;
+            Collider materialCollider = null;
             float texels = DefaultTexelsPerMetre;
             var textureSamples = new List<(Vector3, Vector2)>();
             // Six probes, three on each side, land 0.5, 1 and 1.6 m past the panel's edge at 1.5 m
             // above the floor. Each starts as far out from the surface as the door probe did.
             foreach (float side in new[] { 1f, -1f })
-                foreach (float out_ in new[] { 0.5f, 1f, 1.6f })
+                foreach (float past in new[] { 0.5f, 1f, 1.6f })
                 {
                     var origin = new Vector3(wallHit.point.x, floor + ProbeOut, wallHit.point.z)
-                                 + facing * surfaceDist + right * side * (width / 2 + out_);
+                                 + facing * surfaceDist + right * side * (width / 2 + past);
                     if (!Physics.Raycast(origin, -facing, out var hit, 3f, mask, QueryTriggerInteraction.Ignore)) continue;
                     // Rejects anything more than 0.6 m nearer or farther than the door surface,
                     // such as a pillar or a wall behind.
@@ -102,8 +102,8 @@ namespace DefinitelyNotCheats.World
                     // The first usable hit picks the material. Only hits on that same MeshCollider
                     // feed the texture scale, because Unity fills textureCoord only for mesh
                     // colliders.
-                    if (material == null) { material = m; healthy = hit.collider; }
-                    if (hit.collider == healthy && hit.collider is MeshCollider)
+                    if (material == null) { material = m; materialCollider = hit.collider; }
+                    if (hit.collider == materialCollider && hit.collider is MeshCollider)
                         textureSamples.Add((hit.point, hit.textureCoord));
                 }
             if (material == null) { why = "couldn't find the wall texture next to it"; return null; }
@@ -121,12 +121,12 @@ namespace DefinitelyNotCheats.World
 
             var go = new GameObject("DNC_DoorCover")
             {
-                layer = healthy != null ? healthy.gameObject.layer : wallHit.collider.gameObject.layer,
+                layer = materialCollider != null ? materialCollider.gameObject.layer : wallHit.collider.gameObject.layer,
             };
             // The panel sits 6 cm out from the surface so it doesn't flicker against the wall.
             // LookRotation(-facing) points local +z into the wall.
-            var origin2 = new Vector3(wallHit.point.x, floor, wallHit.point.z) + facing * Gap;
-            go.transform.SetPositionAndRotation(origin2, Quaternion.LookRotation(-facing, Vector3.up));
+            var panelOrigin = new Vector3(wallHit.point.x, floor, wallHit.point.z) + facing * Gap;
+            go.transform.SetPositionAndRotation(panelOrigin, Quaternion.LookRotation(-facing, Vector3.up));
 
             go.AddComponent<MeshFilter>().sharedMesh = Quad(width, height, texels);
             var mr = go.AddComponent<MeshRenderer>();
