@@ -226,7 +226,7 @@ namespace DefinitelyNotCheats
             if (now < _nextHostPush) return;
             _nextHostPush = now + HostPushEvery;
 
-            System.Collections.Generic.IReadOnlyList<ulong> clients = nm.ConnectedClientsIds;
+            IReadOnlyList<ulong> clients = nm.ConnectedClientsIds;
             if (_firstSeen.Count > 0)
             {
                 // Leavers are collected first and removed afterwards, because a Dictionary can't
@@ -249,7 +249,7 @@ namespace DefinitelyNotCheats
         /// <summary>
         /// This is a linear scan; IReadOnlyList has no Contains.
         /// </summary>
-        static bool Contains(System.Collections.Generic.IReadOnlyList<ulong> list, ulong id)
+        static bool Contains(IReadOnlyList<ulong> list, ulong id)
         { for (int i = 0; i < list.Count; i++) if (list[i] == id) return true; return false; }
 
         // The PlayerControllerB for a network client, or null if it isn't there yet.
@@ -303,7 +303,7 @@ namespace DefinitelyNotCheats
             // once, because Reason picks them first.
             if (!ok && reason == AccessProto.ReasonNoSteamId && now - first < SteamIdGrace) return;   // wait for its SteamID
 
-            byte want = ok ? (byte)255 : reason;                  // we remember it as a byte; 255 = allowed
+            byte want = ok ? byte.MaxValue : reason;                  // we remember it as a byte; 255 = allowed
             byte last;
             // When onlyIfChanged is false (from OnReq or GateRun), the same verdict is sent again
             // regardless.

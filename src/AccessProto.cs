@@ -36,7 +36,7 @@ namespace DefinitelyNotCheats
 
         internal static byte[] EncodeVerdict(bool allowed, byte reason)
         {
-            return new[] { Op, Version, (byte)(allowed ? 1 : 0), (byte)(allowed ? ReasonNone : reason) };
+            return new[] { Op, Version, (byte)(allowed ? 1 : 0), allowed ? ReasonNone : reason };
         }
 
         internal static bool DecodeVerdict(byte[] b, out bool allowed, out byte reason)

@@ -100,7 +100,7 @@ internal static class EnemyCatalog
         {
             var aiName = e.AiType?.Name;
             if (e.AiType != null && e.AiType.Assembly == vanilla && aiName != null && vanillaAi.ContainsKey(aiName) && !VanillaByAi.ContainsKey(aiName)
-                && (vanillaNames.Contains(e.Key) || !All.Any(o => object.ReferenceEquals(o, e) == false && o.AiType == e.AiType && vanillaNames.Contains(o.Key))))
+                && (vanillaNames.Contains(e.Key) || !All.Any(o => !ReferenceEquals(o, e) && o.AiType == e.AiType && vanillaNames.Contains(o.Key))))
             {
                 VanillaByAi[aiName] = e;
                 e.Mod = "Vanilla";

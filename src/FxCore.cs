@@ -11,7 +11,7 @@ namespace DefinitelyNotCheats;
 // A LocalFx built from delegates: it runs while OnUpdate returns true, and OnStop undoes it.
 internal sealed class SimpleFx : LocalFx
 {
-    public System.Action OnStop;
+    public Action OnStop;
     public Func<float, bool> OnUpdate;
     /// <summary>
     /// A null OnUpdate keeps the effect running until it is stopped from outside.

@@ -174,9 +174,9 @@ namespace DefinitelyNotCheats
 
         internal static void Register()
         {
-            DNC.Register(ActRun, Scope.Local, ctx => Run(ctx));
+            DNC.Register(ActRun, Scope.Local, Run);
             DNC.Register(ActHost, Scope.Host, RunOnHost);
-            DNC.Register(ActReply, Scope.Host, ctx => Reply(ctx));
+            DNC.Register(ActReply, Scope.Host, Reply);
             FxRunner.Kinds[FxKind] = RunKind;
         }
 
@@ -264,10 +264,8 @@ namespace DefinitelyNotCheats
             {
                 // The write order is kind byte, int, action name, encoded args. It must stay in
                 // step with how the host reads DNC.ReqApply requests.
-                byte k = DNC.ReqApply;
-                int none = 0;
-                w.WriteValueSafe(ref k);
-                w.WriteValueSafe(ref none);
+                w.WriteByteSafe(DNC.ReqApply);
+                w.WriteValueSafe(0);
                 w.WriteValueSafe(ActReply);
                 w.WriteValueSafe(encoded);
             });

@@ -27,11 +27,11 @@ internal static class MenuTree
                 Node.Sorted("Active", new[] { "Newest first", "Ending soonest" }, Active),
                 Node.Group("Combos", () => Combos.List.Select(x => new Node
                 {
-                    Label = x.Item2,
+                    Label = x.Label,
                     ActionId = "combo",
                     ArgKey = "id",
-                    ArgValue = x.Item1,
-                    Hint = Combos.Describe(x.Item1),
+                    ArgValue = x.Id,
+                    Hint = Combos.Describe(x.Id),
                     Disabled = () => Game.NotOnMoon() ?? Game.NoTarget(),
                 }).ToList(), Game.NotOnMoon),
                 Node.Group("Spawn enemy", SpawnGroup, Game.NotOnMoon),
@@ -59,8 +59,7 @@ internal static class MenuTree
         var list = new List<Node>();
         foreach (var entry in DNC.History.Items)
         {
-            var e = entry;
-            list.Add(Node.Local(e.Path, () => DNC.Invoke(e.ActionId, Args.Decode(e.Args), e.Path, true, false), null));
+            list.Add(Node.Local(entry.Path, () => DNC.Invoke(entry.ActionId, Args.Decode(entry.Args), entry.Path, true, false), null));
         }
         if (list.Count == 0) list.Add(Node.Info("(nothing yet)"));
         return list;
@@ -77,8 +76,7 @@ internal static class MenuTree
             running = running.OrderBy(x => float.IsNegativeInfinity(x.Item4) ? 1e8f : x.Item4).ToList();
         foreach (var r in running)
         {
-            var it = r;
-            list.Add(Node.Local(it.Item1, () => DNC.StopActive(it.Item2, it.Item3), null));
+            list.Add(Node.Local(r.Item1, () => DNC.StopActive(r.Item2, r.Item3), null));
         }
         // This counts running actions, not rows, because the list already holds the stop row.
         if (running.Count == 0) list.Add(Node.Info("(nothing of yours is running)"));
@@ -207,13 +205,12 @@ internal static class MenuTree
             // Enemies that aren't loaded stay in the list as info rows, so the order stays the
             // same.
             if (entry == null) { list.Add(Node.Info(name + "  (not loaded)")); continue; }
-            var e = entry;
             list.Add(Node.Group(name, () =>
             {
                 var children = SoundCatalog.NamedFor(act).Select(SoundPickNode).ToList();
                 // The clip count in the label is worked out each time this group is built.
-                children.Add(Node.Sorted("All clips (" + SoundCatalog.ClipsOf(e).Count + ")", ClipSorts,
-                    j => AllClips(e, j)));
+                children.Add(Node.Sorted("All clips (" + SoundCatalog.ClipsOf(entry).Count + ")", ClipSorts,
+                    j => AllClips(entry, j)));
                 return children;
             }));
         }
@@ -227,8 +224,7 @@ internal static class MenuTree
                 : sounds.OrderBy(e => e.Display, StringComparer.OrdinalIgnoreCase);
             var result = sounds.Select(e =>
             {
-                var en = e;
-                var n = Node.Sorted(e.Display, ClipSorts, j => AllClips(en, j));
+                var n = Node.Sorted(e.Display, ClipSorts, j => AllClips(e, j));
                 n.Hint = e.Mod;
                 return n;
             }).ToList();
@@ -461,12 +457,11 @@ internal static class MenuTree
                 : moons.OrderBy(l => l.PlanetName);
             return moons.Select(l =>
             {
-                var lv = l;
                 // The moon is sent as its levelID. Weather names are deduplicated because several
                 // entries can share one name.
                 var n = Node.Choice(l.PlanetName, "moon",
                     l.levelID.ToString(),
-                    () => Compat.PossibleWeathers(lv).Select(w => Compat.WeatherNameOf(w)).Distinct()
+                    () => Compat.PossibleWeathers(l).Select(w => Compat.WeatherNameOf(w)).Distinct()
                         .Select(x => Node.Act(x, "forceweather", null, "w", x)).ToList());
                 n.Hint = string.IsNullOrEmpty(l.riskLevel) ? "" : "risk " + l.riskLevel;
                 return n;

@@ -49,7 +49,7 @@ namespace DefinitelyNotCheats
         internal const string TodayKey = "mimicplus-today";
 
         // Reflection targets, cached by name in Method().
-        private static readonly Dictionary<string, System.Reflection.MethodInfo> _methods = new();
+        private static readonly Dictionary<string, MethodInfo> _methods = new();
 
         private static Type Api
         {
@@ -768,8 +768,7 @@ namespace DefinitelyNotCheats
             };
             foreach (string group in Strings("Groups"))
             {
-                string grp = group;
-                rows.Add(Node.Choice(grp, "g", grp, () => RadioLines(grp)));
+                rows.Add(Node.Choice(group, "g", group, () => RadioLines(group)));
             }
             return rows;
         }

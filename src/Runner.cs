@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
@@ -116,7 +117,7 @@ namespace DefinitelyNotCheats
                 {
                     // _enterHandled makes the "when?" panel open only once per hold, however long
                     // Enter stays down.
-                    if (!_enterHandled && Time.unscaledTime - _enterSince >= 1.5f)
+                    if (!_enterHandled && Time.unscaledTime - _enterSince >= Scheduler.HoldSeconds)
                     {
                         _enterHandled = true;
                         var item = MenuTree.Nav.Peek(); // the selected action (OnRunnableAction already checked on the way in)
@@ -232,7 +233,7 @@ namespace DefinitelyNotCheats
         /// Each entry is the Move action, the binding index, and its previous override path (null
         /// if it had none).
         /// </summary>
-        private static readonly System.Collections.Generic.List<(UnityEngine.InputSystem.InputAction, int, string)> _blocked = new System.Collections.Generic.List<(UnityEngine.InputSystem.InputAction, int, string)>();
+        private static readonly List<(InputAction, int, string)> _blocked = new List<(InputAction, int, string)>();
         private static readonly string[] Arrows = { "<Keyboard>/upArrow", "<Keyboard>/downArrow", "<Keyboard>/leftArrow", "<Keyboard>/rightArrow" };
 
         internal static void BlockArrows(bool block)

@@ -485,6 +485,6 @@ namespace DefinitelyNotCheats
     internal sealed class SoundPick
     {
         public string Label;
-        public UnityEngine.AudioClip Clip;
+        public AudioClip Clip;
     }
 }

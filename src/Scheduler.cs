@@ -35,12 +35,11 @@ internal static class Scheduler
         var nodes = new List<Node>();
         foreach (var (label, when) in Options)
         {
-            var when1 = when;
             nodes.Add(Node.Local(label, () =>
             {
-                Schedule(inv, when1);
+                Schedule(inv, when);
                 MenuTree.Nav.Pop();
-            }, () => Disabled(when1)));
+            }, () => Disabled(when)));
         }
         return nodes;
     }

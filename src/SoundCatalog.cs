@@ -72,7 +72,6 @@ namespace DefinitelyNotCheats
             var rows = new List<SoundPick>();
             foreach (var (_, label, pick) in Named.Where(x => x.ai == aiClass))
             {
-                var rx = new Regex(pick, RegexOptions.IgnoreCase);
                 AudioClip clip = null;
                 // alternatives are written preferred-first; the first one that matches anything wins
                 foreach (var alt in pick.Split('|'))

@@ -48,8 +48,7 @@ namespace DefinitelyNotCheats
             var to = pos + Vector3.up * 1.2f; // chest height
             var toTarget = to - from;
 
-            const float degToRad = Mathf.Deg2Rad;
-            var halfVert = cam.fieldOfView * 0.5f * degToRad;
+            var halfVert = cam.fieldOfView * 0.5f * Mathf.Deg2Rad;
             // The horizontal half-angle comes from the vertical FOV and the aspect. With FOV 60
             // and aspect 16/9: tan 30° × 1.778 ≈ 1.03, and atan of that ≈ 45.8°. With the 10°
             // margin, anything within about 55.8° of where they look counts as in view. Max(1,
@@ -291,7 +290,7 @@ namespace DefinitelyNotCheats
             // Inside uses the indoor AI nodes and outside the outdoor ones, so the spot stays on
             // their side of the doors.
             var rooms = target.isInsideFactory ? rm.insideAINodes : rm.outsideAINodes;
-            var candidates = new System.Collections.Generic.List<Vector3>();
+            var candidates = new List<Vector3>();
             if (rooms != null)
             {
                 foreach (var n in rooms)
@@ -326,7 +325,7 @@ namespace DefinitelyNotCheats
             return Fail("no room 15-25 m from them");
         }
 
-        private static void Shuffle<T>(System.Collections.Generic.List<T> l)
+        private static void Shuffle<T>(List<T> l)
         {
             for (var i = l.Count - 1; i > 0; i--)
             {
