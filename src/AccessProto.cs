@@ -1,5 +1,3 @@
-using System;
-
 namespace DefinitelyNotCheats
 {
     // The "who may use DNC" messages, on DNC's own message stream, told apart from the rest of its traffic by

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Random = UnityEngine.Random;
-using GameNetcodeStuff;
 using UnityEngine;
 using DefinitelyNotCheats.Core;
 

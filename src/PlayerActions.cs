@@ -1,17 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
 using GameNetcodeStuff;
-using HarmonyLib;
-using System.Reflection.Emit;
 using UnityEngine;
-using UnityEngine.AI;
-using Unity.Netcode;
-using Object = UnityEngine.Object;
-using DunGen;
 
 namespace DefinitelyNotCheats
 {

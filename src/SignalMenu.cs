@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Generic;
 using DefinitelyNotCheats.Core;
-using UnityEngine;
 
 namespace DefinitelyNotCheats
 {

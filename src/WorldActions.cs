@@ -8,7 +8,6 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.AI;
 
 namespace DefinitelyNotCheats
 {
