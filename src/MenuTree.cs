@@ -71,10 +71,10 @@ internal static class MenuTree
         var running = DNC.MyActive();
         // the ones without an end go last
         if (sort == 1)
-            running = running.OrderBy(x => float.IsNegativeInfinity(x.Item4) ? 1e8f : x.Item4).ToList();
+            running = running.OrderBy(x => float.IsNegativeInfinity(x.remaining) ? 1e8f : x.remaining).ToList();
         foreach (var r in running)
         {
-            list.Add(Node.Local(r.Item1, () => DNC.StopActive(r.Item2, r.Item3), null));
+            list.Add(Node.Local(r.text, () => DNC.StopActive(r.id, r.onHost), null));
         }
         // This counts running actions, not rows, because the list already holds the stop row.
         if (running.Count == 0) list.Add(Node.Info("(nothing of yours is running)"));
